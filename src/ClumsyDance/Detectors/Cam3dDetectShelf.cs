@@ -1,0 +1,46 @@
+/*
+ * Public entry points of the shelf detector; each passes its arguments unchanged to a matching
+ * private routine in the other part of this partial class. A small helper lets a Vector3 go
+ * through the tuple-based LessMath.Transform2D.
+ */
+using ClumsyCore;
+using ClumsyCore.Interfaces;
+using ClumsyCore.UI.Interfaces;
+using ClumsyCore.Utilities;
+using ClumsyDance.ClumsyWalk.Detectors;
+using ClumsyDance.Sensors;
+using FundamentalLib;
+using CalvanexProtect;
+using System;
+using System.Collections.Generic;
+using System.Numerics;
+using System.Runtime.CompilerServices;
+
+namespace ClumsyDance.ClumsyDance.Detectors
+{
+    public partial class Cam3dDetectShelf:IObjectDetector
+    {
+        [LicenseOrBlock]
+        public LineSegment DetectWithGuess(string sensorName, LineSegment guess, CoordinateSystem guessCoordinateSystem = CoordinateSystem.OffsetOf, CoordinateSystem outCoordinateSystem = CoordinateSystem.OffsetOf, List<DetectFilter> filters = null)
+        {
+            return AccDetectWithGuess(sensorName, guess, guessCoordinateSystem, outCoordinateSystem, filters);
+        }
+
+        [LicenseOrBlock]
+        public List<LineSegment> DetectAll(string sensorName, CoordinateSystem outCoordinateSystem = CoordinateSystem.OffsetOf, List<DetectFilter> filters = null)
+        {
+            return AccDetectAll(sensorName, outCoordinateSystem, filters);
+        }
+
+        /// <summary>
+        /// Packs the vector's X, Y and Z into the tuple LessMath.Transform2D takes, and unpacks the
+        /// result's three items into the returned vector. Callers pass posT, the combined
+        /// robot-and-camera pose.
+        /// </summary>
+        Vector3 Transform2D(Tuple<float,float,float> pos, Vector3 vec)
+        {
+            var ret = LessMath.Transform2D(pos, Tuple.Create(vec.X, vec.Y, vec.Z));
+            return new Vector3(ret.Item1, ret.Item2, ret.Item3);
+        }
+    }
+}

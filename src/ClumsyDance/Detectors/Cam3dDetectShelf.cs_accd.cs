@@ -1,0 +1,188 @@
+/*
+ * Locates shelf fronts in the camera's last capture. It keeps points with X above 100, takes the
+ * ten smallest-X points in each one-degree bearing bin, and clusters them by Z. Each cluster
+ * holding over 80% of the largest cluster's count becomes an anchor. Its points near straight
+ * ahead are grown along their pixel columns by depth. The grown Z span and a depth band around the
+ * cluster's mean depth select a stripe of points, whose extremes are transformed by posT, drawn as
+ * a pink outline, and returned as one edge per shelf.
+ */
+using ClumsyCore;
+using ClumsyCore.Interfaces;
+using ClumsyCore.UI;
+using ClumsyCore.UI.Interfaces;
+using ClumsyCore.Utilities;
+using ClumsyDance.ClumsyWalk.Detectors;
+using ClumsyDance.Sensors;
+using FundamentalLib;
+using CalvanexProtect;
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
+using System.Numerics;
+using System.Runtime.CompilerServices;
+
+namespace ClumsyDance.ClumsyDance.Detectors
+{
+    public partial class Cam3dDetectShelf : IObjectDetector
+    {
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
+        LineSegment AccDetectWithGuess(string sensorName, LineSegment guess, CoordinateSystem guessCoordinateSystem = CoordinateSystem.OffsetOf, CoordinateSystem outCoordinateSystem = CoordinateSystem.OffsetOf, List<DetectFilter> filters = null)
+        {
+            return null;
+        }
+
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
+        List<LineSegment> AccDetectAll(string sensorName, CoordinateSystem outCoordinateSystem = CoordinateSystem.OffsetOf, List<DetectFilter> filters = null)
+        {
+            var painter = UI.GetPainter("Cam3dDetectTray-DetectWithGuess-painter");
+            // Cleared first so the debug view shows only this call's cloud and outlines.
+            painter.Clear();
+
+            var cam = Configuration.conf.layout.FindByName<Camera3D>(sensorName);
+            if (cam == null) throw new Exception("No camera " + sensorName);
+
+            var stat = cam.getStatus() as Camera3D.Camera3DStat;
+
+            var captureFrame = stat.lastCapture;
+            if (captureFrame == null)
+            {
+                DLog.Log("null cam lastCapture");
+                // With no frame the result is null rather than an empty list.
+                return null;
+            }
+            var colors = captureFrame.colors;
+            var xyzs = captureFrame.XYZs;
+            var depths = captureFrame.depths;
+
+            var location = DetourInterface.lastLocation;
+            // Combines the robot's last location with the camera's mounting x, y, th into one
+            // pose, used for every point drawn or returned below.
+            var posT = LessMath.Transform2D(Tuple.Create((float)location.x, (float)location.y, (float)location.th), Tuple.Create(cam.x, cam.y, cam.th));
+
+            // Draws every 29th point by default as a half-transparent dot in its capture colour,
+            // once flat and once in 3D with the camera Z as height.
+            void drawPointCloud(int step = 29)
+            {
+                for (var i = 0; i < xyzs.Length; i += step)
+                {
+                    var orimainXY = LessMath.Transform2D(posT, Tuple.Create(xyzs[i].X, xyzs[i].Y, 0f));
+                    painter.DrawDot(Color.FromArgb(127, colors[i].Item1, colors[i].Item2, colors[i].Item3), orimainXY.Item1, orimainXY.Item2, 1);
+                    painter.DrawDot3D(Color.FromArgb(127, colors[i].Item1, colors[i].Item2, colors[i].Item3), new Vector3(orimainXY.Item1, orimainXY.Item2, xyzs[i].Z), 1);
+                }
+            }
+            drawPointCloud();
+
+            // high x -> far away
+            var enu = xyzs.Select((pp, id) => (pp, id)).Where(pp => pp.pp.X > 100);
+            // Each point's bearing is atan2(Y, X) in degrees, which with X above 100 lies strictly
+            // between -90 and 90. id keeps its index into xyzs, depths and colors.
+            var xyza = enu.Select(pp => (pp.pp, Math.Atan2(pp.pp.Y, pp.pp.X) / Math.PI * 180, pp.id));
+            var enu2 = xyza.ToList();
+
+            var enu3 = new List<(Vector3, int)>();
+            // Bins run from -90 to 89. A bearing of 12.4 falls in bin 12 because the test is ii <=
+            // angle < ii + 1. A bin with fewer than ten points keeps all of them.
+            for (var i = -90; i < 90; i++)
+            {
+                var ii = i;
+                var xyzai = enu2.Where(pp => ii <= pp.Item2 && pp.Item2 < ii + 1).Select(pp => (pp.pp, pp.id));
+                var enu3x = xyzai.OrderBy(pp => pp.pp.X).Take(10);
+                enu3.AddRange(enu3x);
+            }
+            // Points pair when their Z differs by under 150. The last argument averages a list
+            // into one point tagged with index 0.
+            var zCluster = new LessMath.Clustering<(Vector3, int)>(enu3, (vec1, vec2) =>
+            {
+                var dz = Math.Abs(vec1.Item1.Z - vec2.Item1.Z);
+                return dz < 150;
+            }, list => (new Vector3(list.Average(pp => pp.Item1.X), list.Average(pp => pp.Item1.Y), list.Average(pp => pp.Item1.Z)), 0));
+            var clusters = zCluster.GetClusters();
+            Console.WriteLine($"clustering:\n{string.Join("\n", clusters.Select(kvp => $"{kvp.Key}: {kvp.Value.Count}"))}");
+
+            // For example, if the largest cluster has 200 points, only clusters with more than 160
+            // are kept. With no clusters, Max throws.
+            var maxCount = clusters.Max(kvp => kvp.Value.Count);
+            var enu4 = clusters.Where(kvp => kvp.Value.Count > maxCount * 0.8).ToList();
+
+            var detectedShelfs = new List<LineSegment>();
+            foreach (var anchorPair in enu4)
+            {
+                // Only members within 5 degrees of straight ahead seed the growth. If there are
+                // none, anchorPts stays empty and the Min below throws.
+                var anchorAngle = anchorPair.Value.Where(vv => Math.Abs(Math.Atan2(vv.Item1.Y, vv.Item1.X) / Math.PI * 180) < 5).ToList();
+                var anchorIds = anchorAngle.Select(vv=>vv.Item2).ToList();
+                var anchorPts = anchorAngle.Select(pp => pp.Item1).ToList();
+
+                // update cluster
+                foreach (var anchorId in anchorIds)
+                {
+                    var anchorD = depths[anchorId];
+                    // Indices are row-major. With width 640, index 1925 is column 5 of row 3.
+                    var ii = anchorId % stat.width;
+                    var jj = anchorId / stat.width;
+                    // down
+                    for (var j = jj + 1; j < stat.height; j++)
+                    {
+                        // The scan covers the whole column and does not stop at the first miss.
+                        // Every pixel within 100 of the anchor's depth is added, even when it is
+                        // separated from the anchor.
+                        var spotId = j * stat.width + ii;
+                        var spotD = depths[spotId];
+                        if (Math.Abs(anchorD - spotD) < 100)
+                        {
+                            anchorPts.Add(xyzs[spotId]);
+                        }
+                    }
+                    // up
+                    for (var j = jj - 1; j >= 0; j--)
+                    {
+                        var spotId = j * stat.width + ii;
+                        var spotD = depths[spotId];
+                        if (Math.Abs(anchorD - spotD) < 100)
+                        {
+                            anchorPts.Add(xyzs[spotId]);
+                        }
+                    }
+                }
+
+                // avgD uses the cluster's original members, while minZ and maxZ come from the
+                // grown anchor points.
+                var avgD = anchorPair.Value.Average(pp => depths[pp.Item2]);
+                var minZ = anchorPts.Min(vv => vv.Z);
+                var maxZ = anchorPts.Max(vv => vv.Z);
+
+                // Scans the entire frame for points inside the grown Z span and within 50 of avgD.
+                var stripeLike = xyzs.Where((pp, i) => pp.Z >= minZ && pp.Z <= maxZ && Math.Abs(depths[i] - avgD) < 50).ToList();
+
+                // The Y order gives the lateral ends, and each end also supplies the X used for
+                // its corners.
+                var xLike = stripeLike.OrderBy(pp=>pp.Y).ToList();
+                var xLikeBottom = xLike.First().Y;
+                var xLikeTop = xLike.Last().Y;
+
+                var yLike = stripeLike.OrderBy(pp => pp.Z).ToList();
+                var yLikeMax = yLike.Last().Z;
+                var yLikeMin = yLike.First().Z;
+
+                // fan and fax lie at the largest Z, and fay and fap at the smallest. Each corner
+                // passes through posT.
+                var fan = Transform2D(posT, new Vector3(xLike.First().X, xLikeBottom, yLikeMax));
+                var fax = Transform2D(posT, new Vector3(xLike.Last().X, xLikeTop, yLikeMax));
+                var fay = Transform2D(posT, new Vector3(xLike.Last().X, xLikeTop, yLikeMin));
+
+                var fap = Transform2D(posT, new Vector3(xLike.First().X, xLikeBottom, yLikeMin));
+
+                // Draws the closed outline fan, fax, fay, fap.
+                painter.DrawLine3D(Color.DeepPink, fan, fax, 1.0f);
+                painter.DrawLine3D(Color.DeepPink, fax, fay, 1.0f);
+                painter.DrawLine3D(Color.DeepPink, fay, fap, 1.0f);
+                painter.DrawLine3D(Color.DeepPink, fap, fan, 1.0f);
+                // Only the edge at the stripe's greatest Z is returned, already transformed by
+                // posT.
+                detectedShelfs.Add(new LineSegment(fan, fax));
+            }
+            return detectedShelfs;
+        }
+    }
+}
