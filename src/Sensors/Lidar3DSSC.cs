@@ -10,7 +10,6 @@ using ClumsyCore.LayoutDefinition;
 using ClumsyCore.Sensors;
 using ClumsyCore.Utilities;
 using OpenCvSharp;
-using OpenCvSharp.Extensions;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -19,7 +19,6 @@ using ClumsyCore.Sensors.Lidar;
 using ClumsyCore.Utilities;
 using ClumsyDance.ClumsyWalk.Detectors;
 using CalvanexProtect;
-using MethodBoundaryAspect.Fody.Attributes;
 
 namespace ClumsyDance.ClumsyDance.Detectors
 {

@@ -17,7 +17,6 @@ using ClumsyCore.Utilities;
 using ClumsyDance.ClumsyWalk.Detectors;
 using ClumsyDance.Legacy;
 using CalvanexProtect;
-using MethodBoundaryAspect.Fody.Attributes;
 
 namespace ClumsyDance.ClumsyDance.Detectors
 {

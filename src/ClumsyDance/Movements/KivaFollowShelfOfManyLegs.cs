@@ -20,7 +20,6 @@ using System.Drawing;
 using ClumsyCore.Interfaces;
 using ClumsyDance.Legacy;
 using static ClumsyDance.Legacy.LidarDetectTray;
-using static ClumsyDance.Legacy.MovementsTray;
 using ClumsyCore;
 
 namespace ClumsyDance.ClumsyDance.Movements
