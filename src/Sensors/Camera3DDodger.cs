@@ -10,7 +10,6 @@ using FundamentalLib;
 using ClumsyCore;
 using ClumsyCore.Layout;
 using ClumsyCore.LayoutDefinition;
-using ClumsyCore.Log;
 using ClumsyCore.Sensors.Lidar;
 using ClumsyCore.Utilities;
 

@@ -6,9 +6,7 @@
  * so triggered reflects only the most recent pass.
  */
 using ClumsyCore;
-using ClumsyCore.Configurations;
 using ClumsyCore.Layout;
-using ClumsyCore.Layout.Epuck2.recordStore;
 using ClumsyCore.LayoutDefinition;
 using ClumsyCore.Sensors;
 using ClumsyCore.Utilities;

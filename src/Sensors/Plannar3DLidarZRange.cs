@@ -12,11 +12,11 @@ using FundamentalLib;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static ClumsyCore.Sensors.Lidar.Lidar3D;
+using static ClumsyDance.Sensors.Lidar3D;
 
 namespace ClumsyDance.Sensors
 {
-    [LayoutDefinition.ComponentType(Name = "Z选择3D雷达二向化")]
+    [ComponentType(Name = "Z选择3D雷达二向化")]
     public class Plannar3DLidarZRange : Lidar2D
     {
         public class Planar3DLidarStat : Lidar2DStat

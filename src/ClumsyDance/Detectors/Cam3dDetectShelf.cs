@@ -5,7 +5,6 @@
  */
 using ClumsyCore;
 using ClumsyCore.Interfaces;
-using ClumsyCore.UI.Interfaces;
 using ClumsyCore.Utilities;
 using ClumsyDance.ClumsyWalk.Detectors;
 using ClumsyDance.Sensors;

@@ -16,6 +16,7 @@ using ClumsyCore;
 using ClumsyCore.DTools;
 using ClumsyCore.Interfaces;
 using ClumsyCore.Utilities;
+using ClumsyDance.ClumsyWalk.Detectors;
 using ClumsyDance.Sensors;
 using LessokajiProtect;
 using Configuration = ClumsyCore.Configuration;

@@ -7,9 +7,7 @@
  * coordinates on a named painter. Null is returned when too few points or no suitable segment
  * remain.
  */
-using ClumsyCore.Algorithm.ICP;
 using ClumsyCore.DTools;
-using ClumsyCore.Navigation;
 using ClumsyCore.Sensors;
 using ClumsyCore.Utilities;
 using ClumsyDance.ClumsyWalk.Detectors;
@@ -22,7 +20,6 @@ using System.Security.Cryptography;
 using ClumsyCore.Configuration;
 using ClumsyCore.Interfaces;
 using static ClumsyCore.Interfaces.DetourInterface;
-using vu= ClumsyCore.Utilities.VectorUtil;
 using Lidar2DStat = ClumsyCore.Sensors.Lidar.Lidar2DStat;
 using Lidar2D = ClumsyCore.Sensors.Lidar.Lidar2D;
 using LidarPoint2D = ClumsyCore.Sensors.Lidar.LidarPoint2D;

@@ -22,7 +22,6 @@ using FundamentalLib;
 using ClumsyCore.Sensors.Lidar;
 using ClumsyDance.ClumsyWalk.Detectors;
 using System.Drawing;
-using ClumsyCore.DUng.Pathfinding;
 
 namespace ClumsyDance.ClumsyDance.Movements
 {
