@@ -31,7 +31,7 @@ namespace FundamentalLib
 
         public LineSegment(Vector2 src, Vector2 dst) : this(new Vector3(src, 0), new Vector3(dst, 0)) { }
 
-        public LineSegment(float x1, float y1, float x2, float y2) : this(new Vector2(x1, y1), new Vector2(x2, y2)) { }
+        public LineSegment(double x1, double y1, double x2, double y2) : this(new Vector2((float)x1, (float)y1), new Vector2((float)x2, (float)y2)) { }
 
         public float Length() => Vector2.Distance(Src, Dst);
 

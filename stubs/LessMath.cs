@@ -72,7 +72,7 @@ namespace ClumsyCore.Utilities
         public static double Point2LineBias(double px, double py, double x1, double y1, double x2, double y2) =>
             ((x2 - x1) * (py - y1) - (y2 - y1) * (px - x1)) / dist(x1, y1, x2, y2);
 
-        public static double Point2LineBias(Vector2 p, LineSegment l) => Point2LineBias(p.X, p.Y, l.Src.X, l.Src.Y, l.Dst.X, l.Dst.Y);
+        public static float Point2LineBias(Vector2 p, LineSegment l) => (float)Point2LineBias(p.X, p.Y, l.Src.X, l.Src.Y, l.Dst.X, l.Dst.Y);
 
         /// <summary>Distance of p from the line through (x1,y1)-(x2,y2).</summary>
         public static double Point2LineDist(double px, double py, double x1, double y1, double x2, double y2) =>

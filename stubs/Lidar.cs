@@ -7,12 +7,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 
-/// <summary>A 2D point, as the runtime's painters and reflector lists carry it.</summary>
-public struct float2
-{
-    public float x, y;
-}
-
 namespace ClumsyCore
 {
     /// <summary>
@@ -60,6 +54,15 @@ namespace ClumsyCore
     }
 }
 
+namespace ClumsyCore.Sensors
+{
+    /// <summary>A 2D point, as the runtime's painters and reflector lists carry it.</summary>
+    public struct float2
+    {
+        public float x, y;
+    }
+}
+
 namespace ClumsyCore.Sensors.Lidar
 {
     public class LidarPoint2D
@@ -71,6 +74,7 @@ namespace ClumsyCore.Sensors.Lidar
     {
         public LidarPoint2D[] lastFrame = new LidarPoint2D[0];
         public Lidar2D.LidarOutput lastCapture;
+        public int lidar_tick;
     }
 
     public class Lidar2D : LayoutComponent
@@ -107,6 +111,7 @@ namespace ClumsyCore.Sensors.Lidar
             var o = ReadLidar();
             var st = (Lidar2DStat)getStatus();
             st.lastCapture = o;
+            st.lidar_tick = o.tick;
             st.lastFrame = o.points.Where(p => p.d > ignoreDist && p.d < maxDist).Select(p => new LidarPoint2D
             {
                 d = p.d,

@@ -3,15 +3,11 @@
 using System.Collections.Generic;
 using System.Drawing;
 using System.Numerics;
+using ClumsyCore.Sensors;
 using FundamentalLib;
 
 namespace ClumsyCore.DTools
 {
-    public struct float2
-    {
-        public float x, y;
-    }
-
     public class Painter
     {
         public class Dot
@@ -58,9 +54,12 @@ namespace ClumsyCore.DTools
 
         public void DrawDot3D(Color color, Vector3 p, float size = 1) => DrawDot(color, p.X, p.Y, size);
 
-        public void DrawLine(Color color, float x1, float y1, float x2, float y2, bool startArrow = false,
+        public void DrawLine(Color color, double x1, double y1, double x2, double y2, bool startArrow = false,
             bool endArrow = false, float width = 1, bool dashed = false) =>
-            Add(new Line { color = color, width = width, endArrow = endArrow, xy = new[] { new float2 { x = x1, y = y1 }, new float2 { x = x2, y = y2 } } });
+            Add(new Line { color = color, width = width, endArrow = endArrow, xy = new[] { new float2 { x = (float)x1, y = (float)y1 }, new float2 { x = (float)x2, y = (float)y2 } } });
+
+        public void DrawLine(Color color, double x1, double y1, double x2, double y2, float thickness) =>
+            DrawLine(color, x1, y1, x2, y2, false, false, thickness);
 
         public void DrawLine(Color color, Vector2 a, Vector2 b, bool startArrow = false, bool endArrow = false, float thickness = 1) =>
             DrawLine(color, a.X, a.Y, b.X, b.Y, startArrow, endArrow, thickness);

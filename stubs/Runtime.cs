@@ -33,16 +33,19 @@ namespace ClumsyCore
         }
     }
 
-    /// <summary>The last log lines, also written to the console.</summary>
-    public class DLog
+    /// <summary>The runtime's drive loop: steps a movement until it ends.</summary>
+    public class DriveTask
     {
-        public static readonly List<string> lines = new List<string>();
-
-        public static void Log(string msg)
+        public static void WaitDriveTask(IEnumerable<bool> steps)
         {
-            lock (lines) lines.Add(msg);
-            Console.WriteLine(msg);
+            foreach (var _ in steps) { }
         }
+    }
+
+    /// <summary>The runtime's pop-up note on its screen; here a console line.</summary>
+    public class Hedingben
+    {
+        public static void ToastText(string text, string title) => Console.WriteLine(title + ": " + text);
     }
 
     /// <summary>Left/right wheel driver; it records the last speeds it was given.</summary>
@@ -100,6 +103,19 @@ namespace ClumsyCore.Utilities
     public class Configuration
     {
         public class conf : ClumsyCore.Configuration.conf { }
+    }
+
+    /// <summary>The log, written to the console.</summary>
+    public class DLog
+    {
+        public static void Log(string msg) => Console.WriteLine(msg);
+    }
+
+    public static class ObjectDump
+    {
+        /// <summary>The public fields of an object as name=value lines, for the log.</summary>
+        public static string DepackObject(this object o) =>
+            string.Join("\r\n", o.GetType().GetFields().Select(f => f.Name + "=" + f.GetValue(o)));
     }
 
     public class ExceptionFormatter
@@ -177,6 +193,6 @@ namespace ClumsyCore.Utilities
 {
     public enum CoordinateSystem
     {
-        WORLD, LOCAL, Global, OffsetOf, Neat, Gui, Robot, Local, Lidar, ClosestLidar, world, Vehicle, Sensor, LIDER, FORKLIFT, EachSensor, DefinedCenter, BaseSensor
+        WORLD, LOCAL, Global, OffsetOf, Neat, Gui, Robot, Local, Lidar, ClosestLidar, world, Vehicle, Sensor, LIDER, FORKLIFT, EachSensor, DefinedCenter, BaseSensor, Local2
     }
 }

@@ -45,12 +45,12 @@ namespace ClumsyDance.ClumsyWalk
         {
             try
             {
-                var l = Configuration.conf.layout.FindByName<ClumsyDance.Sensors.Lidar3D>(lidarName);
+                var l = Configuration.conf.layout.FindByName<global::ClumsyDance.Sensors.Lidar3D>(lidarName);
                 var lp = ClumsyCore.Interfaces.DetourInterface.lastLocation;
                 var transform = LessMath.Transform2D(Tuple.Create(lp.x, lp.y, lp.th), Tuple.Create((double)l.x, (double)l.y, (double)l.th));
                 // The Z of each raw point is ignored, so the 3D scan is flattened onto the floor
                 // plane.
-                foreach (var point in (l.getStatus() as ClumsyDance.Sensors.Lidar3D.Lidar3DStat).lastCapture.rawXYZ)
+                foreach (var point in (l.getStatus() as global::ClumsyDance.Sensors.Lidar3D.Lidar3DStat).lastCapture.rawXYZ)
                 {
                     var wp = LessMath.Transform2D(transform, Tuple.Create(point.X + 0d, point.Y + 0d, 0d));
                     pp.Add(new Painter.Dot() { color = Color.Purple, x = (float)wp.Item1, y = (float)wp.Item2 });
@@ -68,12 +68,12 @@ namespace ClumsyDance.ClumsyWalk
         {
             try
             {
-                var c = Configuration.conf.layout.FindByName<ClumsyDance.Sensors.Camera3D>(camName);
+                var c = Configuration.conf.layout.FindByName<global::ClumsyDance.Sensors.Camera3D>(camName);
                 // The explicit check gives a named error; it is still caught below and only
                 // printed.
                 if (c == null)
                     throw new Exception("No camera " + camName);
-                var cs = c.getStatus() as ClumsyDance.Sensors.Camera3D.Camera3DStat;
+                var cs = c.getStatus() as global::ClumsyDance.Sensors.Camera3D.Camera3DStat;
                 var lastFrame = cs.lastCapture;
                 var cs0 = lastFrame.colors;
                 var points = lastFrame.XYZs;

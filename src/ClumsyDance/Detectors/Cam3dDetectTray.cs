@@ -446,6 +446,10 @@ namespace ClumsyDance.ClumsyDance.Detectors {
                     return maxPos - minPos;
                 }
 
+                // Collects results from both layout tests for this top edge, in the frame produced
+                // by posT.
+                List<LineSegment> possibleTrays = new List<LineSegment>();
+
                 // Three legs are accepted when they are ordered, evenly spaced, nearly collinear,
                 // with nothing in between, and of similar width.
                 void try3LegDetect() {
@@ -654,9 +658,6 @@ namespace ClumsyDance.ClumsyDance.Detectors {
                     }
                 }
 
-                // Collects results from both layout tests for this top edge, in the frame produced
-                // by posT.
-                List<LineSegment> possibleTrays = new List<LineSegment>();
                 try3LegDetect();
                 tryg2LegDetect();
 

@@ -48,7 +48,7 @@ namespace ClumsyDance.ClumsyDance.Detectors
         public int BlobPtCount = 5;
         public int Padding = 5;
         /// <summary>
-        /// Null by default. Only DetectWithGuess hands it to ObtainPairs as centerAdjust; DetectAll
+        /// Null by default. Only DetectWithGuess hands it to ObtainPairs as centerChange; DetectAll
         /// does not.
         /// </summary>
         public Tuple<float, float, float> CenterChange = null;
@@ -72,7 +72,7 @@ namespace ClumsyDance.ClumsyDance.Detectors
                 blobSz = BlobSize,
                 BlobPtCount = BlobPtCount,
                 padding = Padding,
-            }, filters: filters, centerAdjust: CenterChange);
+            }, filters: filters, centerChange: CenterChange);
 
             // The guess conversion and the output conversion below both use this one pose.
             var lastLocation = DetourInterface.lastLocation;
@@ -180,7 +180,7 @@ namespace ClumsyDance.ClumsyDance.Detectors
 
             var lastLocation = DetourInterface.lastLocation;
             var posTuple = Tuple.Create(lastLocation.x, lastLocation.y, lastLocation.th);
-            // Pairs here are obtained without centerAdjust, and every pair is returned rather than
+            // Pairs here are obtained without centerChange, and every pair is returned rather than
             // one best match.
             return new LidarBlobPairDetector()
                 {
