@@ -27,7 +27,21 @@ namespace ClumsyDance.ClumsyDance.Detectors
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         LineSegment AccDetectWithGuess(string sensorName, LineSegment guess, CoordinateSystem guessCoordinateSystem = CoordinateSystem.OffsetOf, CoordinateSystem outCoordinateSystem = CoordinateSystem.OffsetOf, List<DetectFilter> filters = null)
         {
-            return null;
+            var shelves = AccDetectAll(sensorName, outCoordinateSystem, filters);
+            if (shelves == null || shelves.Count == 0) return null;
+            // AccDetectAll gives world edges. As in the other detectors, Global means the world
+            // frame and any other system is relative to the robot's last location.
+            var location = DetourInterface.lastLocation;
+            var robotPos = new Vector2((float)location.x, (float)location.y);
+            Vector2 toWorld(Vector2 p) => guessCoordinateSystem == CoordinateSystem.Global ? p : LessMath.Transform2D(robotPos, (float)location.th, p, 0);
+            var guessMid = (toWorld(guess.Src) + toWorld(guess.Dst)) / 2;
+            var nearest = shelves.OrderBy(ls => Vector2.Distance((ls.Src + ls.Dst) / 2, guessMid)).First();
+            if (outCoordinateSystem != CoordinateSystem.Global)
+            {
+                nearest.Src = LessMath.SolveTransform2D(robotPos, (float)location.th, nearest.Src, 0);
+                nearest.Dst = LessMath.SolveTransform2D(robotPos, (float)location.th, nearest.Dst, 0);
+            }
+            return nearest;
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
