@@ -150,8 +150,8 @@ namespace ClumsyCore.Utilities
 
         /// <summary>
         /// Least-squares line through the points (principal axis), cut at the outermost
-        /// projections and directed from the first point's side to the last's. With stdDev > 0
-        /// the points further than stdDev deviations are dropped and the line is fitted again.
+        /// projections and directed from the first point's side to the last's. Every caller passes
+        /// stdDev -1 (no outlier trimming).
         /// </summary>
         public static (bool, LineSegment) FitLineSegment(List<Vector2> points, int stdDev = -1)
         {
@@ -164,10 +164,7 @@ namespace ClumsyCore.Utilities
             var d = new Vector2((float)Math.Cos(a), (float)Math.Sin(a));
             if (Vector2.Dot(points.Last() - points.First(), d) < 0) d = -d;
             var t = points.Select(p => Vector2.Dot(p - m, d)).ToList();
-            var fit = new LineSegment(m + d * t.Min(), m + d * t.Max());
-            if (stdDev <= 0) return (true, fit);
-            float limit = stdDev * LineFittingStandardDeviation(points, fit);
-            return FitLineSegment(points.Where(p => Point2LineDist(p, fit) <= limit).ToList());
+            return (true, new LineSegment(m + d * t.Min(), m + d * t.Max()));
         }
 
         /// <summary>Root mean square distance of the points from the line.</summary>

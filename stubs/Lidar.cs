@@ -41,7 +41,7 @@ namespace ClumsyCore
             {
                 if (!store.TryGetValue(name, out var f)) throw new Exception("No data in " + name);
                 seen = f.version;
-                return f.data.Skip(offset).Take(len).ToArray();
+                return f.data.AsSpan(offset, Math.Min(len, f.data.Length - offset)).ToArray();
             }
         };
 

@@ -122,6 +122,11 @@ namespace ClumsyCore.Utilities
     {
         public static string FormatEx(Exception ex) => ex.GetType().Name + ": " + ex.Message;
     }
+
+    public enum CoordinateSystem
+    {
+        WORLD, LOCAL, Global, OffsetOf, Neat, Gui, Robot, Local, Lidar, ClosestLidar, world, Vehicle, Sensor, LIDER, FORKLIFT, EachSensor, DefinedCenter, BaseSensor, Local2
+    }
 }
 
 namespace ClumsyCore.Layout
@@ -187,12 +192,4 @@ namespace ClumsyCore.LayoutDefinition
 
     /// <summary>A chassis wheel on the layout.</summary>
     public class Wheel : ClumsyCore.LayoutComponent { }
-}
-
-namespace ClumsyCore.Utilities
-{
-    public enum CoordinateSystem
-    {
-        WORLD, LOCAL, Global, OffsetOf, Neat, Gui, Robot, Local, Lidar, ClosestLidar, world, Vehicle, Sensor, LIDER, FORKLIFT, EachSensor, DefinedCenter, BaseSensor, Local2
-    }
 }
