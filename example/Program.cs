@@ -55,6 +55,7 @@ namespace ClumsyDance.Example
             DetectorJobs.Register(jobs);
             TrayJobs.Register(jobs);
             MovementJobs.Register(jobs);
+            FollowJobs.Register(jobs);
             SensorJobs.Register(jobs);
             if (!jobs.TryGetValue(args[0], out var job))
             {
