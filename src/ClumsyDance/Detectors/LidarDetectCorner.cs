@@ -22,7 +22,7 @@ using ClumsyCore.Configuration;
 
 namespace ClumsyDance.ClumsyDance.Detectors
 {
-    class LidarDetectCorner
+    public class LidarDetectCorner
     {
         /// <summary>
         /// Number of points taken on each side of a candidate point; this many points at each end
@@ -75,7 +75,7 @@ namespace ClumsyDance.ClumsyDance.Detectors
         public LineSegment DetectCorner(double dirX,double dirY)
         {
             var lidar= conf.layout.FindByName<Lidar2D>(lidarName);
-            if (lidar == null) throw new Exception($"No lidar {lidar}");
+            if (lidar == null) throw new Exception($"No lidar {lidarName}");
             var stat = (Lidar2DStat)lidar.getStatus();
             var points = stat.lastFrame.Where(p => p.th > stTh && p.th < endTh).ToArray();
             var corners = new List<pCorner>();
