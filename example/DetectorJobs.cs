@@ -77,10 +77,6 @@ namespace ClumsyDance.Example
                 Console.WriteLine("segments " + ls.Count);
                 foreach (var l in ls)
                     Console.WriteLine(Program.Show(l));
-                // the line candidates of the scan, as LineDetector drew them
-                foreach (var l in ClumsyCore.UI.GetPainter("LineDetector.DetectAllCandidates").items
-                    .OfType<ClumsyCore.DTools.Painter.Line>().Where(l => l.width == 1 && l.color == System.Drawing.Color.Cyan).Where((_, i) => i % 3 == 0))
-                    Console.WriteLine("candidate " + Program.Show(new LineSegment(l.xy[0].x, l.xy[0].y, l.xy[1].x, l.xy[1].y)));
             };
             jobs["LidarDetectCorner.DetectCorner"] = frames =>
             {

@@ -189,10 +189,6 @@ namespace ClumsyDance.Tests
         static IEnumerable<Vector3> V(float dx = 0) =>
             Jag(953 + dx, 125, 1000 + dx, 0, 4).SkipLast(1).Concat(Jag(1000 + dx, 0, 953 + dx, -125, 4));
 
-        /// <summary>The line fits LineDetector drew for the scan.</summary>
-        static List<Painter.Line> Fits() => ClumsyCore.UI.GetPainter("LineDetector.DetectAllCandidates").items
-            .OfType<Painter.Line>().Where(l => l.color == Color.Cyan).Where((_, i) => i % 3 == 0).ToList();
-
         static List<LineSegment> VStruct(List<DetectFilter> filters)
         {
             IObjectDetector d = new Lidar2dDetectVStruct();
@@ -202,29 +198,30 @@ namespace ClumsyDance.Tests
         }
 
         [Fact]
-        public void VStruct_DetectAll_FitsBothWingsOfTheLastScan()
+        public void VStruct_DetectAll_SpansTheWingTipsOfTheLastScan()
         {
             Rig.Start();
             Feed(V(), 1);
             Feed(V(20), 2);
-            VStruct(null);
-            var fits = Fits();
-            Assert.Equal(2, fits.Count);
-            Assert.All(fits, f => Assert.True(Math.Max(f.xy[0].x, f.xy[1].x) > 1015));
+            var l = Assert.Single(VStruct(null));
+            Near(973, -125, l.Src);
+            Near(973, 125, l.Dst);
+            // seen from the other side, the V does not count
+            Feed(V().Select(p => new Vector3(1953 - p.X, p.Y, 0)), 3);
+            Assert.Empty(VStruct(null));
         }
 
         [Theory]
         [InlineData(CoordinateSystem.Lidar, 0f, 0)]
-        [InlineData(CoordinateSystem.Neat, 500f, 1)]
-        [InlineData(CoordinateSystem.Local2, 0f, 1)]
-        [InlineData(CoordinateSystem.Sensor, 0f, 2)]
-        public void VStruct_FiltersDropPoints(CoordinateSystem cs, float carY, int wings)
+        [InlineData(CoordinateSystem.Neat, 500f, 0)]
+        [InlineData(CoordinateSystem.Local2, 0f, 0)]
+        [InlineData(CoordinateSystem.Sensor, 0f, 1)]
+        public void VStruct_FiltersDropPoints(CoordinateSystem cs, float carY, int segments)
         {
             // keeps y above carY in the filter's frame; Sensor is not a filter frame and keeps all
             Rig.Start(0, carY, 0);
             Feed(V(), 7);
-            VStruct(new List<DetectFilter> { new DetectFilter(cs, v => cs != CoordinateSystem.Lidar && v.Y > carY) });
-            Assert.Equal(wings, Fits().Count);
+            Assert.Equal(segments, VStruct(new List<DetectFilter> { new DetectFilter(cs, v => cs != CoordinateSystem.Lidar && v.Y > carY) }).Count);
         }
 
         [Fact]

@@ -153,6 +153,21 @@ namespace ClumsyDance.ClumsyDance.Detectors {
                 points.Sort((p, q) => Math.Atan2(p.Y, p.X).CompareTo(Math.Atan2(q.Y, q.X)));
 
                 var lines = LineDetector.DetectAllCandidates(points, SeedLength, true, sensorOffset, true);
+
+                // Neighbouring lines are the two wings when they open at VAngle from their
+                // crossing; the candidate is the middle of the wing tips, facing along the V.
+                for (var k = 0; k + 1 < lines.Count; k++) {
+                    var (crossed, vertex) = LessMath.TwoLinesIntersection(lines[k].Fit.Src, lines[k].Fit.Dst, lines[k + 1].Fit.Src, lines[k + 1].Fit.Dst);
+                    if (!crossed) continue;
+                    var w1 = Vector2.Normalize((lines[k].Fit.Src + lines[k].Fit.Dst) / 2 - vertex);
+                    var w2 = Vector2.Normalize((lines[k + 1].Fit.Src + lines[k + 1].Fit.Dst) / 2 - vertex);
+                    if (Math.Abs(Math.Acos(Vector2.Dot(w1, w2)) / Math.PI * 180 - VAngle) > AngleThreshold) continue;
+                    var axis = Vector2.Normalize(w1 + w2);
+                    // The convex side has the vertex nearer to the lidar than the tips.
+                    if (Vector2.Dot(axis, vertex) > 0 != FacingConvexSide) continue;
+                    candidates.Add((vertex + axis * (float)(VWingLength * Math.Cos(VAngle / 2.0 / 180 * Math.PI)),
+                        Math.Atan2(axis.Y, axis.X) / Math.PI * 180));
+                }
             }
 
 

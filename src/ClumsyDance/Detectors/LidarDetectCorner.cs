@@ -22,7 +22,7 @@ using ClumsyCore.Configuration;
 
 namespace ClumsyDance.ClumsyDance.Detectors
 {
-    public class LidarDetectCorner
+    class LidarDetectCorner
     {
         /// <summary>
         /// Number of points taken on each side of a candidate point; this many points at each end
