@@ -33,12 +33,16 @@ namespace ClumsyCore
         }
     }
 
-    /// <summary>The runtime's drive loop: steps a movement until it ends.</summary>
+    /// <summary>The runtime's drive loop: steps a movement until it ends or the loop is stopped.</summary>
     public class DriveTask
     {
+        /// <summary>Runs before each step, where the runtime's sensors capture; false stops the task.</summary>
+        public static Func<bool> beforeStep;
+
         public static void WaitDriveTask(IEnumerable<bool> steps)
         {
-            foreach (var _ in steps) { }
+            using (var e = steps.GetEnumerator())
+                while ((beforeStep == null || beforeStep()) && e.MoveNext()) { }
         }
     }
 
