@@ -1,5 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Numerics;
+using ClumsyCore;
+using ClumsyCore.Sensors.Camera;
+using ClumsyDance.ClumsyDance.Movements;
+using ClumsyDance.ClumsyWalk.Movements;
 
 namespace ClumsyDance.Example
 {
@@ -7,6 +14,66 @@ namespace ClumsyDance.Example
     {
         public static void Register(Dictionary<string, Action<List<Frame>>> jobs)
         {
+            // FILE: one point a frame, the tag's pose seen by the down camera: x y th
+            jobs["LessTagFinetuneKivaPose.Get"] = frames =>
+            {
+                var lesstag = ClumsyCore.Configuration.conf.layout.FindByName<LessTag>("lesstag");
+                Step(new LessTagFinetuneKivaPose().Get(), frames, f =>
+                {
+                    lesstag.stat.currentID = 1;
+                    lesstag.stat.biasX = f.xyz[0].X;
+                    lesstag.stat.biasY = f.xyz[0].Y;
+                    lesstag.stat.biasTh = f.xyz[0].Z;
+                });
+            };
+            // FILE: front lidar frames (x y) of two rows of shelf legs
+            jobs["KivaFollowShelfOfManyLegs.Get"] = frames =>
+                Step(new KivaFollowShelfOfManyLegs().Get(), frames, f => Program.FeedLidar2D("frontlidar", f));
+            // FILE: front lidar frames (x y); prints the target the opening gives, from the painter
+            jobs["LidarDetectWalkable.GetWalkable"] = frames =>
+            {
+                var painter = UI.GetPainter("walkable");
+                foreach (var f in frames)
+                {
+                    Program.FeedLidar2D("frontlidar", f);
+                    var r = LidarDetectWalkable.GetWalkable("frontlidar", 1500, 1000, 1000, painter);
+                    var lines = painter.items.OfType<ClumsyCore.DTools.Painter.Line>().Skip(1)
+                        .Select(l => FormattableString.Invariant($"({l.xy[1].x:0.0},{l.xy[1].y:0.0})"));
+                    Console.WriteLine(r == null ? "walkable none" : "walkable target " + string.Join(" shifted ", lines));
+                }
+            };
+            // FILE: two points a frame, the displacements of wheel 0 and wheel 1: x y
+            jobs["LRWheelOdometryCalculator.Get"] = frames =>
+            {
+                ClumsyCore.Configuration.conf.layout.components.AddRange(new LayoutComponent[]
+                {
+                    new ClumsyCore.LayoutDefinition.Wheel { name = "leftwheel", y = 300 },
+                    new ClumsyCore.LayoutDefinition.Wheel { name = "rightwheel", y = -300 },
+                });
+                var odo = new LRWheelOdometryCalculator();
+                Step(odo.Get(), frames, f => odo.WheelDetal = new[] { new Vector2(f.xyz[0].X, f.xyz[0].Y), new Vector2(f.xyz[1].X, f.xyz[1].Y) });
+            };
+        }
+
+        /// <summary>
+        /// The runtime's drive loop over the frames: feeds a frame, steps the movement once and
+        /// prints the drive command it sent, until it ends, yields false or the frames run out.
+        /// </summary>
+        static void Step(IEnumerable<bool> movement, List<Frame> frames, Action<Frame> feed)
+        {
+            using (var steps = movement.GetEnumerator())
+            {
+                foreach (var f in frames)
+                {
+                    feed(f);
+                    int sent = G.lrDriver.commands;
+                    bool more = steps.MoveNext();
+                    if (G.lrDriver.commands != sent)
+                        Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "drive left={0:0.00} right={1:0.00}", G.lrDriver.left, G.lrDriver.right));
+                    if (!more || !steps.Current)
+                        break;
+                }
+            }
         }
     }
 }

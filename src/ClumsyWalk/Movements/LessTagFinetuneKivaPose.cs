@@ -85,6 +85,7 @@ namespace ClumsyDance.ClumsyWalk.Movements
                         Console.WriteLine($"Failed, no lesstag detected");
                         yield break;
                     }
+                    continue;
                 }
                 fail = 0;
                 //We are at x, looking at (x,y)

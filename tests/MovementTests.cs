@@ -1,0 +1,73 @@
+// Movements stepped as the example's drive loop steps them: the frame handed over, then one step.
+using System;
+using System.Collections.Generic;
+using ClumsyCore;
+using ClumsyCore.Sensors.Camera;
+using ClumsyDance.ClumsyWalk.Movements;
+using Xunit;
+
+namespace ClumsyDance.Tests
+{
+    public class MovementTests
+    {
+        static LessTag.LessTagStat Tag(int id, float x, float y, float th)
+        {
+            var stat = ClumsyCore.Configuration.conf.layout.FindByName<LessTag>("lesstag").stat;
+            stat.currentID = id;
+            stat.biasX = x;
+            stat.biasY = y;
+            stat.biasTh = th;
+            return stat;
+        }
+
+        [Fact]
+        public void LessTagFinetune_TagAheadLeft_DrivesForwardWithTurnTerm()
+        {
+            Rig.Start();
+            G.lrDriver = new LRDriver();
+            Tag(1, 60, 1, 3);
+            var steps = new LessTagFinetuneKivaPose().Get().GetEnumerator();
+            Assert.True(steps.MoveNext());
+            // forward speed rate-limited to 10, turn 10 x 0.955 degrees added to the first wheel
+            Assert.Equal(19.55, G.lrDriver.left, 2);
+            Assert.Equal(0.45, G.lrDriver.right, 2);
+        }
+
+        [Fact]
+        public void LessTagFinetune_AtTag_RotatesUntilTenAlignedSteps()
+        {
+            Rig.Start();
+            G.lrDriver = new LRDriver();
+            Tag(1, 5, 0, 3);
+            var steps = new LessTagFinetuneKivaPose().Get().GetEnumerator();
+            Assert.True(steps.MoveNext());
+            Assert.Equal((10f, -10f), (G.lrDriver.left, G.lrDriver.right));
+            Tag(1, 5, 0, 0.5f);
+            for (int i = 0; i < 9; i++)
+            {
+                Assert.True(steps.MoveNext());
+                Assert.True(steps.Current);
+            }
+            Assert.True(steps.MoveNext());
+            Assert.False(steps.Current);
+            Assert.Equal((0f, 0f), (G.lrDriver.left, G.lrDriver.right));
+        }
+
+        [Fact]
+        public void LessTagFinetune_NoTagOrNoReader_StopsWithoutDriving()
+        {
+            Rig.Start();
+            G.lrDriver = new LRDriver();
+            Tag(-1, 0, 0, 0);
+            var steps = new LessTagFinetuneKivaPose().Get().GetEnumerator();
+            int n = 0;
+            while (n < 20 && steps.MoveNext())
+                n++;
+            Assert.Equal(5, n);
+            Assert.Equal(0, G.lrDriver.commands);
+
+            ClumsyCore.Configuration.conf.layout.components.RemoveAll(c => c.name == "lesstag");
+            Assert.Throws<Exception>(() => new LessTagFinetuneKivaPose().Get().GetEnumerator().MoveNext());
+        }
+    }
+}
