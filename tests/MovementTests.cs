@@ -1,7 +1,11 @@
 // Movements stepped as the example's drive loop steps them: the frame handed over, then one step.
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
 using ClumsyCore;
+using ClumsyDance.ClumsyDance.Movements;
+using ClumsyDance.Example;
 using ClumsyCore.Sensors.Camera;
 using ClumsyDance.ClumsyWalk.Movements;
 using Xunit;
@@ -68,6 +72,44 @@ namespace ClumsyDance.Tests
 
             ClumsyCore.Configuration.conf.layout.components.RemoveAll(c => c.name == "lesstag");
             Assert.Throws<Exception>(() => new LessTagFinetuneKivaPose().Get().GetEnumerator().MoveNext());
+        }
+
+        /// <summary>Two rows of shelf legs at y = 500 + shift and -500 + shift, three legs a row.</summary>
+        static Frame Legs(float shift, bool lowerRow = true) =>
+            Rig.Frame(new[] { 600f, 900f, 1200f }.SelectMany(x => Rig.Wall(x, 500 + shift, x + 60, 500 + shift, 20)
+                .Concat(lowerRow ? Rig.Wall(x, -500 + shift, x + 60, -500 + shift, 20) : Enumerable.Empty<System.Numerics.Vector3>())));
+
+        [Fact]
+        public void KivaFollowShelf_RowsShiftedLeft_SteersLeft()
+        {
+            Rig.Start();
+            G.lrDriver = new LRDriver();
+            Program.FeedLidar2D("frontlidar", Legs(120));
+            var steps = new KivaFollowShelfOfManyLegs().Get().GetEnumerator();
+            Assert.True(steps.MoveNext());
+            // midline y = 120, lookahead 500: bearing atan(120/500) x dfac 10 off each wheel
+            Assert.Equal(297.64, G.lrDriver.left, 2);
+            Assert.Equal(302.36, G.lrDriver.right, 2);
+        }
+
+        [Fact]
+        public void KivaFollowShelf_EndsAfterDecelerationOrThrowsWithOneRow()
+        {
+            Rig.Start();
+            G.lrDriver = new LRDriver();
+            Program.FeedLidar2D("frontlidar", Legs(0));
+            var steps = new KivaFollowShelfOfManyLegs { inshelfMillis = 0, deaccMillis = 5 }.Get().GetEnumerator();
+            int n = 0;
+            while (n < 50 && steps.MoveNext())
+            {
+                n++;
+                Thread.Sleep(2);
+            }
+            Assert.InRange(n, 2, 10);
+            Assert.Equal((0f, 0f), (G.lrDriver.left, G.lrDriver.right));
+
+            Program.FeedLidar2D("frontlidar", Legs(0, false));
+            Assert.Throws<InvalidOperationException>(() => new KivaFollowShelfOfManyLegs().Get().GetEnumerator().MoveNext());
         }
     }
 }
