@@ -111,5 +111,39 @@ namespace ClumsyDance.Tests
             Program.FeedLidar2D("frontlidar", Legs(0, false));
             Assert.Throws<InvalidOperationException>(() => new KivaFollowShelfOfManyLegs().Get().GetEnumerator().MoveNext());
         }
+
+        static FundamentalLib.LineSegment Walkable(params IEnumerable<System.Numerics.Vector3>[] walls)
+        {
+            Program.FeedLidar2D("frontlidar", Rig.Frame(walls.SelectMany(w => w)));
+            return LidarDetectWalkable.GetWalkable("frontlidar", 1500, 1000, 1000, UI.GetPainter("walkable"));
+        }
+
+        [Fact]
+        public void LidarDetectWalkable_WallOnLeft_ShiftsTargetRight()
+        {
+            Rig.Start();
+            Thread.Sleep(1100); // a gap over 1 s starts the static memory afresh
+            Assert.NotNull(Walkable(Rig.Wall(0, 600, 3000, 600, 100)));
+            var shifted = UI.GetPainter("walkable").items.OfType<ClumsyCore.DTools.Painter.Line>()
+                .Single(l => l.color == System.Drawing.Color.Gold).xy;
+            // target straight ahead at 5000, pushed a third of the 1000 margin, tripled, to the right
+            Assert.Equal((5000f, 0f), (shifted[0].x, shifted[0].y));
+            Assert.Equal((5000f, -1000f), (shifted[1].x, shifted[1].y));
+        }
+
+        [Fact]
+        public void LidarDetectWalkable_BlockedOrOneSided_NoneUntilMemoryWiped()
+        {
+            Rig.Start();
+            Thread.Sleep(1100);
+            Assert.Null(Walkable(Rig.Wall(0, 600, 3000, 600, 100), Rig.Wall(0, -600, 3000, -600, 100)));
+            // the right wall is remembered while calls come within a second
+            Assert.Null(Walkable(Rig.Wall(0, 600, 3000, 600, 100)));
+            Thread.Sleep(1100);
+            Assert.NotNull(Walkable(Rig.Wall(0, 600, 3000, 600, 100)));
+            // a wall 1000 ahead from bearing 0 to +90 leaves an opening on the right side only
+            Assert.Null(Walkable(Enumerable.Range(0, 91).Select(a => new System.Numerics.Vector3(
+                1000 * MathF.Cos(a * MathF.PI / 180), 1000 * MathF.Sin(a * MathF.PI / 180), 0))));
+        }
     }
 }
