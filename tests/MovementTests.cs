@@ -145,5 +145,51 @@ namespace ClumsyDance.Tests
             Assert.Null(Walkable(Enumerable.Range(0, 91).Select(a => new System.Numerics.Vector3(
                 1000 * MathF.Cos(a * MathF.PI / 180), 1000 * MathF.Sin(a * MathF.PI / 180), 0))));
         }
+
+        /// <summary>Steps the odometry once per pair of wheel displacements; the painter's dots are the poses before each step.</summary>
+        static List<ClumsyCore.DTools.Painter.Dot> Odometry(params float[] wheelX)
+        {
+            var painter = UI.GetPainter("painter");
+            painter.Clear();
+            var odo = new LRWheelOdometryCalculator();
+            var steps = odo.Get().GetEnumerator();
+            for (int i = 0; i < wheelX.Length; i += 2)
+            {
+                odo.WheelDetal = new[] { new System.Numerics.Vector2(wheelX[i], 0), new System.Numerics.Vector2(wheelX[i + 1], 0) };
+                Assert.True(steps.MoveNext());
+            }
+            return painter.items.OfType<ClumsyCore.DTools.Painter.Dot>().ToList();
+        }
+
+        static void Wheels()
+        {
+            ClumsyCore.Configuration.conf.layout.components.AddRange(new LayoutComponent[]
+            {
+                new ClumsyCore.LayoutDefinition.Wheel { name = "leftwheel", y = 300 },
+                new ClumsyCore.LayoutDefinition.Wheel { name = "rightwheel", y = -300 },
+            });
+        }
+
+        [Fact]
+        public void LRWheelOdometry_RightWheelFarther_TurnsLeft()
+        {
+            Rig.Start();
+            Wheels();
+            var dots = Odometry(10, 20, 10, 10, 0, 0);
+            Assert.Equal((15f, 0f), (dots[1].x, dots[1].y));
+            // 5 mm over a 300 mm arm: 0.955 degrees, so the next 10 mm goes 0.167 mm to the left
+            Assert.Equal(25, dots[2].x, 2);
+            Assert.Equal(0.1667, dots[2].y, 3);
+        }
+
+        [Fact]
+        public void LRWheelOdometry_LeftWheelFartherTurnsRight_NoWheelsThrows()
+        {
+            Rig.Start();
+            Wheels();
+            Assert.Equal(-0.1667, Odometry(20, 10, 10, 10, 0, 0)[2].y, 3);
+            Rig.Start();
+            Assert.Throws<IndexOutOfRangeException>(() => Odometry(10, 20));
+        }
     }
 }
