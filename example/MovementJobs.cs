@@ -36,10 +36,7 @@ namespace ClumsyDance.Example
                 foreach (var f in frames)
                 {
                     Program.FeedLidar2D("frontlidar", f);
-                    var r = LidarDetectWalkable.GetWalkable("frontlidar", 1500, 1000, 1000, painter);
-                    var lines = painter.items.OfType<ClumsyCore.DTools.Painter.Line>().Skip(1)
-                        .Select(l => FormattableString.Invariant($"({l.xy[1].x:0.0},{l.xy[1].y:0.0})"));
-                    Console.WriteLine(r == null ? "walkable none" : "walkable target " + string.Join(" shifted ", lines));
+                    Console.WriteLine("walkable " + Program.Show(LidarDetectWalkable.GetWalkable("frontlidar", 1500, 1000, 1000, painter)));
                 }
             };
             // FILE: two points a frame, the displacements of wheel 0 and wheel 1: x y

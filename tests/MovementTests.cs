@@ -123,12 +123,9 @@ namespace ClumsyDance.Tests
         {
             Rig.Start();
             Thread.Sleep(1100); // a gap over 1 s starts the static memory afresh
-            Assert.NotNull(Walkable(Rig.Wall(0, 600, 3000, 600, 100)));
-            var shifted = UI.GetPainter("walkable").items.OfType<ClumsyCore.DTools.Painter.Line>()
-                .Single(l => l.color == System.Drawing.Color.Gold).xy;
+            var l = Walkable(Rig.Wall(0, 600, 3000, 600, 100));
             // target straight ahead at 5000, pushed a third of the 1000 margin, tripled, to the right
-            Assert.Equal((5000f, 0f), (shifted[0].x, shifted[0].y));
-            Assert.Equal((5000f, -1000f), (shifted[1].x, shifted[1].y));
+            Assert.Equal(new System.Numerics.Vector2(5000, -1000), l.Dst);
         }
 
         [Fact]

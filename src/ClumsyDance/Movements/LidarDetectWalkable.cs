@@ -45,7 +45,8 @@ namespace ClumsyDance.ClumsyDance.Movements
         private static Vector2 _dst = new Vector2(5000.0f, 0.0f);
 
         /// <summary>
-        /// Returns null when no acceptable opening exists, otherwise a new LineSegment; safetyDist
+        /// Returns null when no acceptable opening exists, otherwise the segment from the car to the
+        /// side-shifted target, in car coordinates; safetyDist
         /// is the clearance a slot needs to count as open, and the margins are the lateral
         /// half-widths of the corridor checked beside the car.
         /// </summary>
@@ -289,7 +290,7 @@ namespace ClumsyDance.ClumsyDance.Movements
                 }
             }
 
-            return new LineSegment();
+            return new LineSegment(Vector2.Zero, fd);
         }
 
     }
