@@ -14,12 +14,12 @@ namespace ClumsyDance.Example
     {
         public static void Register(Dictionary<string, Action<List<Frame>>> jobs)
         {
-            // --guess: the tray's front edge in world coordinates, whose length is the legs' spacing
+            // --guess: from the robot toward the tray, in world coordinates
             jobs["Lidar2dDetect2LegTray.DetectWithGuess"] = frames =>
             {
                 Program.FeedLidar2D("frontlidar", frames[0]);
 #pragma warning disable CS0618 // LegWidth is obsolete, yet it is the width the pairs are matched to
-                IObjectDetector d = new Lidar2dDetect2LegTray { LegWidth = Guess().Length() };
+                IObjectDetector d = new Lidar2dDetect2LegTray { LegWidth = 700 };
 #pragma warning restore CS0618
                 Console.WriteLine(Program.Show(d.DetectWithGuess("frontlidar", Guess(), CoordinateSystem.Global, CoordinateSystem.Global, null)));
             };
