@@ -139,6 +139,13 @@ namespace ClumsyDance.Tests
                 new Lidar3dDetectTray().DetectWithGuess("lidar3d", new LineSegment(1000, 0, 0, 0), CoordinateSystem.Neat, CoordinateSystem.Neat, null));
             Near(1000, 380, l.Src, 5);
             Near(1000, -380, l.Dst, 5);
+            // a lidar pitched 10 degrees sees the table tilted; fusing levels it again
+            ClumsyCore.Configuration.conf.layout.FindByName<global::ClumsyDance.Sensors.Lidar3D>("lidar3d").pitch = 10;
+            var p = 10 / 180f * MathF.PI;
+            var tilted = Rig.Frame(Table().xyz.Select(v => new Vector3(MathF.Cos(p) * v.X - MathF.Sin(p) * v.Z, v.Y, MathF.Sin(p) * v.X + MathF.Cos(p) * v.Z)));
+            l = TrayJobs.FeedWhile("lidar3d", new List<Frame> { tilted, tilted }, () =>
+                new Lidar3dDetectTray().DetectWithGuess("lidar3d", new LineSegment(1000, 0, 0, 0), CoordinateSystem.Neat, CoordinateSystem.Neat, null));
+            Near(1000, 380, l.Src, 5);
             Assert.Equal("No Lidar3D: none", Assert.Throws<Exception>(() =>
                 new Lidar3dDetectTray().DetectWithGuess("none", new LineSegment(1000, 0, 0, 0), CoordinateSystem.Neat, CoordinateSystem.Neat, null)).Message);
         }
