@@ -14,8 +14,10 @@ namespace ClumsyDance.Example
         {
             jobs["ReflexDock.Dock"] = frames => Dock(frames);
             jobs["SlotFollowing.ContinousFollow"] = frames => Follow(frames, new SlotFollowing());
-            jobs["TopHatFollowing.Get"] = frames => Step(new TopHatFollowing { lidar2dName = "frontlidar", moveAction = Print(new List<(double, double)>()) }.Get(), frames);
+            jobs["TopHatFollowing.Get"] = frames => Program.Step(new TopHatFollowing { lidar2dName = "frontlidar", moveAction = Print(new List<(double, double)>()) }.Get(), frames, FrontLidar);
         }
+
+        static void FrontLidar(Frame f) => Program.FeedLidar2D("frontlidar", f);
 
         /// <summary>A moveAction that prints each command and keeps it in sent.</summary>
         public static Action<double, double> Print(List<(double, double)> sent) => (th, speed) =>
@@ -24,27 +26,12 @@ namespace ClumsyDance.Example
             Console.WriteLine(FormattableString.Invariant($"move {th:0.00} {speed:0.00}"));
         };
 
-        /// <summary>Steps a movement once per frame of the front lidar until it ends or the frames run out.</summary>
-        public static void Step(IEnumerable<bool> movement, List<Frame> frames)
-        {
-            using (var e = movement.GetEnumerator())
-                for (int i = 0; i < frames.Count; i++)
-                {
-                    Program.FeedLidar2D("frontlidar", frames[i], i);
-                    if (!e.MoveNext())
-                    {
-                        Console.WriteLine("ended at frame " + i);
-                        break;
-                    }
-                }
-        }
-
         /// <summary>Follows the slots on the frames with moveAction printing; the commands it sent.</summary>
         public static List<(double, double)> Follow(List<Frame> frames, SlotFollowing follow)
         {
             var sent = new List<(double, double)>();
             follow.moveAction = Print(sent);
-            Step(follow.ContinousFollow(), frames);
+            Program.Step(follow.ContinousFollow(), frames, FrontLidar);
             return sent;
         }
 

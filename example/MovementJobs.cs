@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using System.Numerics;
 using ClumsyCore;
@@ -18,7 +17,7 @@ namespace ClumsyDance.Example
             jobs["LessTagFinetuneKivaPose.Get"] = frames =>
             {
                 var lesstag = ClumsyCore.Configuration.conf.layout.FindByName<LessTag>("lesstag");
-                Step(new LessTagFinetuneKivaPose().Get(), frames, f =>
+                Program.Step(new LessTagFinetuneKivaPose().Get(), frames, f =>
                 {
                     lesstag.stat.currentID = 1;
                     lesstag.stat.biasX = f.xyz[0].X;
@@ -28,7 +27,7 @@ namespace ClumsyDance.Example
             };
             // FILE: front lidar frames (x y) of two rows of shelf legs
             jobs["KivaFollowShelfOfManyLegs.Get"] = frames =>
-                Step(new KivaFollowShelfOfManyLegs().Get(), frames, f => Program.FeedLidar2D("frontlidar", f));
+                Program.Step(new KivaFollowShelfOfManyLegs().Get(), frames, f => Program.FeedLidar2D("frontlidar", f));
             // FILE: front lidar frames (x y); prints the target the opening gives, from the painter
             jobs["LidarDetectWalkable.GetWalkable"] = frames =>
             {
@@ -48,29 +47,8 @@ namespace ClumsyDance.Example
                     new ClumsyCore.LayoutDefinition.Wheel { name = "rightwheel", y = -300 },
                 });
                 var odo = new LRWheelOdometryCalculator();
-                Step(odo.Get(), frames, f => odo.WheelDetal = new[] { new Vector2(f.xyz[0].X, f.xyz[0].Y), new Vector2(f.xyz[1].X, f.xyz[1].Y) });
+                Program.Step(odo.Get(), frames, f => odo.WheelDetal = new[] { new Vector2(f.xyz[0].X, f.xyz[0].Y), new Vector2(f.xyz[1].X, f.xyz[1].Y) });
             };
-        }
-
-        /// <summary>
-        /// The runtime's drive loop over the frames: feeds a frame, steps the movement once and
-        /// prints the drive command it sent, until it ends, yields false or the frames run out.
-        /// </summary>
-        static void Step(IEnumerable<bool> movement, List<Frame> frames, Action<Frame> feed)
-        {
-            using (var steps = movement.GetEnumerator())
-            {
-                foreach (var f in frames)
-                {
-                    feed(f);
-                    int sent = G.lrDriver.commands;
-                    bool more = steps.MoveNext();
-                    if (G.lrDriver.commands != sent)
-                        Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "drive left={0:0.00} right={1:0.00}", G.lrDriver.left, G.lrDriver.right));
-                    if (!more || !steps.Current)
-                        break;
-                }
-            }
         }
     }
 }

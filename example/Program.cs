@@ -162,6 +162,27 @@ namespace ClumsyDance.Example
             }, width, frame.xyz.Length / width);
         }
 
+        /// <summary>
+        /// The runtime's drive loop over the frames: feeds a frame, steps the movement once and
+        /// prints the drive command it sent, until it ends, yields false or the frames run out.
+        /// </summary>
+        public static void Step(IEnumerable<bool> movement, List<Frame> frames, Action<Frame> feed)
+        {
+            using (var steps = movement.GetEnumerator())
+            {
+                foreach (var f in frames)
+                {
+                    feed(f);
+                    int sent = G.lrDriver.commands;
+                    bool more = steps.MoveNext();
+                    if (G.lrDriver.commands != sent)
+                        Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "drive left={0:0.00} right={1:0.00}", G.lrDriver.left, G.lrDriver.right));
+                    if (!more || !steps.Current)
+                        break;
+                }
+            }
+        }
+
         public static string Show(LineSegment l) =>
             l == null ? "none" : FormattableString.Invariant($"({l.Src.X:0.0},{l.Src.Y:0.0})-({l.Dst.X:0.0},{l.Dst.Y:0.0})");
     }
