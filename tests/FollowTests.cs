@@ -30,6 +30,10 @@ namespace ClumsyDance.Tests
             // phase one: the ramp's first two speeds, 10 and 20, around a turn of 0.18 * 12 degrees
             Assert.All(sent, c => Assert.Equal(side, Math.Sign(c.Item1 - c.Item2)));
             Assert.Equal(20, (sent[1].Item1 + sent[1].Item2) / 2, 0);
+            // phase two at once (marker line nearer than stage2Dist): the turn grows with the marker's
+            // lateral error from the docking offset, 670
+            var turns = new[] { 100, 400 }.Select(e => FollowJobs.Dock(new List<Frame> { Marks(-670 + side * e, -1500, -1000) }).Single());
+            Assert.Equal(new[] { 3.0 * side, 15 * side }, turns.Select(c => c.Item1 - c.Item2));
         }
 
         [Fact]

@@ -167,6 +167,7 @@ namespace ClumsyDance.ClumsyDance.Movements
                     // Steers on this marker's lateral error from the expected signed offset -(dist
                     // + ph2Bias), scaled by factor2.
                     var deg = Math.Atan2(-(dockSign * p1.y + dist + ph2Bias), -p1.x);
+                    deg = deg * 180 / Math.PI;
                     var m = Math.Sign(deg) * Math.Min(Math.Abs(deg * factor2), maxTurn);
                     Console.WriteLine($"P2:{m}, reflex:{p1.x}");
                     // The final moveFunc(0, 0) lowers the speed by at most thresAcc.
