@@ -145,7 +145,7 @@ namespace ClumsyDance.Tests
             Assert.Empty(ZRange(new Vector3(x, 0, z)));
         }
 
-        static bool CameraTouch(IEnumerable<Vector3> points)
+        static (bool, int) CameraTouch(IEnumerable<Vector3> points)
         {
             Rig.Start();
             var ssc = new Camera3DSSC { name = "camssc", x = 1000, usingTofCams = "camera3d", contour = Box(400, 300) };
@@ -154,7 +154,7 @@ namespace ClumsyDance.Tests
             Program.FeedCamera3D("camera3d", Rig.Frame(points), points.Count());
             var st = (Camera3DSSCStat)ssc.getStatus();
             SensorJobs.WaitCameraPass(st, 2000);
-            return st.triggered;
+            return (st.triggered, st.dots);
         }
 
         static IEnumerable<Vector3> Row(int n, float x, float z) =>
@@ -163,16 +163,16 @@ namespace ClumsyDance.Tests
         [Fact]
         public void Camera3DSSC_TouchedByMoreThanThresDotPoints()
         {
-            Assert.True(CameraTouch(Row(11, 800, 300)));
+            Assert.Equal((true, 11), CameraTouch(Row(11, 800, 300)));
         }
 
         [Theory]
-        [InlineData(10, 800, 300)]  // not more than thresDot
-        [InlineData(15, 800, 50)]   // under the height band
-        [InlineData(15, 1500, 300)] // outside the contour
-        public void Camera3DSSC_NotTouched(int n, float x, float z)
+        [InlineData(10, 800, 300, 10)] // not more than thresDot
+        [InlineData(15, 800, 50, 0)]   // under the height band
+        [InlineData(15, 1500, 300, 0)] // outside the contour
+        public void Camera3DSSC_NotTouched(int n, float x, float z, int dots)
         {
-            Assert.False(CameraTouch(Row(n, x, z)));
+            Assert.Equal((false, dots), CameraTouch(Row(n, x, z)));
         }
 
         static Lidar3DSSC Region(string name, float y, string side) => new Lidar3DSSC

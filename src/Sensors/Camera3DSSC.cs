@@ -135,10 +135,12 @@ public class Camera3DSSC : Region {
                         }
                     }
                 }
+                stat.dots += ttt;
             });
         }
         stat.AddSSC(this, () => {
             stat.triggered = false;
+            stat.dots = 0;
             stat.triggeredVal = 0f;
             foreach (var al in als) al();
         });
