@@ -129,7 +129,7 @@ namespace ClumsyCore.Utilities
 
     public enum CoordinateSystem
     {
-        WORLD, LOCAL, Global, OffsetOf, Neat, Gui, Robot, Local, Lidar, ClosestLidar, world, Vehicle, Sensor, LIDER, FORKLIFT, EachSensor, DefinedCenter, BaseSensor, Local2
+        WORLD, LOCAL, Global, OffsetOf, Neat, Gui, Robot, Local, Lidar, ClosestLidar, Vehicle, Sensor, LIDER, FORKLIFT, EachSensor, DefinedCenter, BaseSensor, Local2, world = WORLD
     }
 }
 
