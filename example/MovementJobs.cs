@@ -13,13 +13,13 @@ namespace ClumsyDance.Example
     {
         public static void Register(Dictionary<string, Action<List<Frame>>> jobs)
         {
-            // FILE: one point a frame, the tag's pose seen by the down camera: x y th
+            // FILE: one point a frame, the tag's pose seen by the down camera: x y th; NaN NaN NaN is a step with no tag
             jobs["LessTagFinetuneKivaPose.Get"] = frames =>
             {
                 var lesstag = ClumsyCore.Configuration.conf.layout.FindByName<LessTag>("lesstag");
                 Program.Step(new LessTagFinetuneKivaPose().Get(), frames, f =>
                 {
-                    lesstag.stat.currentID = 1;
+                    lesstag.stat.currentID = float.IsNaN(f.xyz[0].X) ? -1 : 1;
                     lesstag.stat.biasX = f.xyz[0].X;
                     lesstag.stat.biasY = f.xyz[0].Y;
                     lesstag.stat.biasTh = f.xyz[0].Z;
