@@ -90,10 +90,14 @@ namespace ClumsyDance.Tests
             // midline y = 120, lookahead 500: bearing atan(120/500) x dfac 10 off each wheel
             Assert.Equal(297.64, G.lrDriver.left, 2);
             Assert.Equal(302.36, G.lrDriver.right, 2);
+            // one leg point a side: both fall on the midpoint, and the line runs along the cart
+            Program.FeedLidar2D("frontlidar", Rig.Frame(new[] { new System.Numerics.Vector3(600, 620, 0), new System.Numerics.Vector3(600, -380, 0) }));
+            Assert.True(steps.MoveNext());
+            Assert.Equal(297.64, G.lrDriver.left, 2);
         }
 
         [Fact]
-        public void KivaFollowShelf_EndsAfterDecelerationOrThrowsWithOneRow()
+        public void KivaFollowShelf_EndsAfterDecelerationAndWaitsOutAMissingRow()
         {
             Rig.Start();
             G.lrDriver = new LRDriver();
@@ -108,8 +112,11 @@ namespace ClumsyDance.Tests
             Assert.InRange(n, 2, 10);
             Assert.Equal((0f, 0f), (G.lrDriver.left, G.lrDriver.right));
 
+            // one row unseen: the step goes on and sends nothing
             Program.FeedLidar2D("frontlidar", Legs(0, false));
-            Assert.Throws<InvalidOperationException>(() => new KivaFollowShelfOfManyLegs().Get().GetEnumerator().MoveNext());
+            G.lrDriver = new LRDriver();
+            Assert.True(new KivaFollowShelfOfManyLegs().Get().GetEnumerator().MoveNext());
+            Assert.Equal(0, G.lrDriver.commands);
         }
 
         static FundamentalLib.LineSegment Walkable(params IEnumerable<System.Numerics.Vector3>[] walls)

@@ -94,6 +94,9 @@ namespace ClumsyDance.ClumsyDance.Movements
                 para1 = sol / 2 - C;
             }
             var rl = Math.Sqrt(para1 * para1 + para2 * para2);
+            // Points that all coincide, as one leg point a side overlaid on the midline, give no
+            // direction; the line then runs along the cart's axis through them.
+            if (rl == 0) { para1 = 1; rl = 1; }
             para1 = para1 / rl;
             para2 = para2 / rl;
 
@@ -156,10 +159,10 @@ namespace ClumsyDance.ClumsyDance.Movements
                     }
                 }
                 Console.WriteLine(
-                "upper=" + string.Join(",", upper.Where(p => p.HasValue).Select((p, i) => $"{i}"))
+                "upper=" + string.Join(",", Enumerable.Range(0, this.slots).Where(i => upper[i].HasValue))
                 );
                 Console.WriteLine(
-                "lower=" + string.Join(",", lower.Where(p => p.HasValue).Select((p, i) => $"{i}"))
+                "lower=" + string.Join(",", Enumerable.Range(0, this.slots).Where(i => lower[i].HasValue))
                 );
                 for (int i = 0; i < this.slots; ++i)
                 {
@@ -177,8 +180,14 @@ namespace ClumsyDance.ClumsyDance.Movements
                     painter.Add(new Dot() { color = Color.Green, size = 1, x = (float)dpgpos.Item1, y = (float)dpgpos.Item2 });
                 }
 
-                // Each band needs at least one point in this scan, or Average throws
-                // InvalidOperationException.
+                // Each band needs at least one point in this scan for a centre line. Without one,
+                // as at the shelf end or a gap between legs, the last command stands for this step.
+                if (!upper.Any(p => p.HasValue) || !lower.Any(p => p.HasValue))
+                {
+                    if ((DateTime.Now - t0).TotalMilliseconds >= inshelfMillis) break;
+                    yield return true;
+                    continue;
+                }
                 var upperX = upper.Where(p => p.HasValue).Average(p => p.Value.x);
                 var upperY = upper.Where(p => p.HasValue).Average(p => p.Value.y);
                 var lowerX = lower.Where(p => p.HasValue).Average(p => p.Value.x);
