@@ -32,14 +32,13 @@ namespace ClumsyDance.ClumsyDance.Detectors
         }
 
         /// <summary>
-        /// Packs the vector's X, Y and Z into the tuple LessMath.Transform2D takes, and unpacks the
-        /// result's three items into the returned vector. Callers pass posT, the combined
-        /// robot-and-camera pose.
+        /// Moves the vector's X and Y through LessMath.Transform2D and keeps its Z, the height,
+        /// as it is. Callers pass posT, the combined robot-and-camera pose.
         /// </summary>
         Vector3 Transform2D(Tuple<float,float,float> pos, Vector3 vec)
         {
-            var ret = LessMath.Transform2D(pos, Tuple.Create(vec.X, vec.Y, vec.Z));
-            return new Vector3(ret.Item1, ret.Item2, ret.Item3);
+            var ret = LessMath.Transform2D(pos, Tuple.Create(vec.X, vec.Y, 0f));
+            return new Vector3(ret.Item1, ret.Item2, vec.Z);
         }
     }
 }

@@ -113,18 +113,19 @@ namespace ClumsyDance.ClumsyDance.Detectors
             Console.WriteLine($"clustering:\n{string.Join("\n", clusters.Select(kvp => $"{kvp.Key}: {kvp.Value.Count}"))}");
 
             // For example, if the largest cluster has 200 points, only clusters with more than 160
-            // are kept. With no clusters, Max throws.
-            var maxCount = clusters.Max(kvp => kvp.Value.Count);
+            // are kept. With no clusters, none is kept and no shelf is returned.
+            var maxCount = clusters.Count == 0 ? 0 : clusters.Max(kvp => kvp.Value.Count);
             var enu4 = clusters.Where(kvp => kvp.Value.Count > maxCount * 0.8).ToList();
 
             var detectedShelfs = new List<LineSegment>();
             foreach (var anchorPair in enu4)
             {
-                // Only members within 5 degrees of straight ahead seed the growth. If there are
-                // none, anchorPts stays empty and the Min below throws.
+                // Only members within 5 degrees of straight ahead seed the growth. A cluster with
+                // none, such as a shelf off to the side, gives no shelf.
                 var anchorAngle = anchorPair.Value.Where(vv => Math.Abs(Math.Atan2(vv.Item1.Y, vv.Item1.X) / Math.PI * 180) < 5).ToList();
                 var anchorIds = anchorAngle.Select(vv=>vv.Item2).ToList();
                 var anchorPts = anchorAngle.Select(pp => pp.Item1).ToList();
+                if (anchorPts.Count == 0) continue;
 
                 // update cluster
                 foreach (var anchorId in anchorIds)
@@ -166,6 +167,7 @@ namespace ClumsyDance.ClumsyDance.Detectors
 
                 // Scans the entire frame for points inside the grown Z span and within 50 of avgD.
                 var stripeLike = xyzs.Where((pp, i) => pp.Z >= minZ && pp.Z <= maxZ && Math.Abs(depths[i] - avgD) < 50).ToList();
+                if (stripeLike.Count == 0) continue;
 
                 // The Y order gives the lateral ends, and each end also supplies the X used for
                 // its corners.
