@@ -21,12 +21,15 @@ namespace ClumsyDance.Tests
         static void Feed(params IEnumerable<Vector3>[] legs) =>
             Program.FeedLidar2D("frontlidar", Rig.Frame(legs.SelectMany(l => l).OrderBy(p => Math.Atan2(p.Y, p.X))));
 
-        /// <summary>A table 1000 ahead: a top bar 800 long at z 95 and 100 on two legs 760 apart, from z bottom up.</summary>
-        static Frame Table(float bottom = -50)
+        /// <summary>
+        /// A table 1000 ahead: a top bar 800 long at z 95 and 100 on two legs 760 apart, from z bottom up;
+        /// legs seen every 5 mm are too sparse for the pillar-pair refine, every 1 mm refine.
+        /// </summary>
+        static Frame Table(float bottom = -50, int legStep = 5)
         {
             var bar = new[] { 95f, 100f }.SelectMany(z => Enumerable.Range(0, 201).Select(i => new Vector3(1000, -400 + 4 * i, z)));
             var legs = new[] { -380f, 380f }.SelectMany(y => Enumerable.Range(0, (int)((90 - bottom) / 10) + 1)
-                .SelectMany(k => Enumerable.Range(0, 9).Select(j => new Vector3(1000, y - 20 + 5 * j, bottom + 10 * k))));
+                .SelectMany(k => Enumerable.Range(0, 40 / legStep + 1).Select(j => new Vector3(1000, y - 20 + legStep * j, bottom + 10 * k))));
             return Rig.Frame(bar.Concat(legs));
         }
 
@@ -102,6 +105,12 @@ namespace ClumsyDance.Tests
             // camera (1000, ±380) is world (∓380, 1000), left end first as seen from the robot
             Near(-380, 1000, l.Src, 5);
             Near(380, 1000, l.Dst, 5);
+            // refined on the leg pair with the camera mounted 300 ahead: the pair moves with the mount
+            ClumsyCore.Configuration.conf.layout.FindByName<global::ClumsyDance.Sensors.Camera3D>("camera3d").x = 300;
+            Program.FeedCamera3D("camera3d", Table(legStep: 1), Table(legStep: 1).xyz.Length);
+            l = d.DetectWithGuess("camera3d", new LineSegment(0, 1300, 0, 0), CoordinateSystem.Gui, CoordinateSystem.Gui, null);
+            Near(-380, 1300, l.Src, 5);
+            Near(380, 1300, l.Dst, 5);
         }
 
         [Fact]

@@ -546,8 +546,10 @@ namespace ClumsyDance.ClumsyDance.Detectors {
                                     return new LineSegment(bp.x1, bp.y1, bp.x2, bp.y2);
                                 });
                                 // Among the found pairs, the one whose line is nearest guess.Src
-                                // is taken, while the pairs are still in the camera frame.
-                                LineSegment min = guessedLinesViz.OrderBy(p => LessMath.Point2LineDist(guess.Src.X, guess.Src.Y, p.Src.X, p.Src.Y, p.Dst.X, p.Dst.Y)).FirstOrDefault();
+                                // is taken, while the pairs are still in the camera frame, so
+                                // guess.Src is brought back into that frame through posT.
+                                var gs = LessMath.SolveTransform2D(posT, Tuple.Create(guess.Src.X, guess.Src.Y, 0f));
+                                LineSegment min = guessedLinesViz.OrderBy(p => LessMath.Point2LineDist(gs.Item1, gs.Item2, p.Src.X, p.Src.Y, p.Dst.X, p.Dst.Y)).FirstOrDefault();
                                 if (min != null) {
                                     lls = min;
                                     isRefined = true;
@@ -604,7 +606,7 @@ namespace ClumsyDance.ClumsyDance.Detectors {
                             lpid = lpid.OrderBy(pp => pp.th).ToList();
                             var allPt = neatenOutput(lpid);
                             foreach (var pp in allPt) {
-                                var ch = LessMath.Transform2D(Tuple.Create((float) carPos.x, (float) carPos.y, (float) carPos.th), Tuple.Create(pp.x, pp.y, 0f));
+                                var ch = LessMath.Transform2D(posT, Tuple.Create(pp.x, pp.y, 0f));
                                 painter.DrawDot(Color.Red, ch.Item1, ch.Item2, 1f);
                             }
 
@@ -619,9 +621,9 @@ namespace ClumsyDance.ClumsyDance.Detectors {
                                 new LidarBlobDetector { blobDist = BlobDist, BlobPtCount = BlobPtCount, padding = Padding, },
                                 allPt);
                             var posPt = ClumsyCore.Interfaces.DetourInterface.lastLocation;
-                            var posTup = Tuple.Create<double, double, double>(posPt.x, posPt.y, posPt.th);
-                            // Pairs are placed with the vehicle pose alone before being compared
-                            // with the guess.
+                            var posTup = Tuple.Create<double, double, double>(posT.Item1, posT.Item2, posT.Item3);
+                            // Pairs are placed with posT, the vehicle and mount poses, before
+                            // being compared with the guess.
                             IEnumerable<LineSegment> guessedLinesViz = pairs.Select((bp) =>
                             {
                                 var src = LessMath.Transform2D(posTup, Tuple.Create<double, double, double>(bp.x1, bp.y1, 0));
