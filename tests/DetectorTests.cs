@@ -249,6 +249,9 @@ namespace ClumsyDance.Tests
             // the corner lies at th below stTh
             Feed(Jag(1800, -800, 800, -800, 4).SkipLast(1).Concat(Jag(800, -800, 800, -1800, 4)));
             Assert.Null(corner.DetectCorner(1, 0));
+            // no arm within 60 degrees of approxTh
+            Feed(Jag(1800, 800, 800, 800, 4).SkipLast(1).Concat(Jag(800, 800, 800, 1800, 4)));
+            Assert.Null(new LidarDetectCorner { lidarName = "frontlidar", approxTh = 225 }.DetectCorner(1, 0));
         }
 
         [Fact]

@@ -97,7 +97,7 @@ namespace ClumsyDance.ClumsyDance.Detectors
                 // The first ten points are taken as they are; later points join only if their
                 // range is within 300 of the last accepted one and they lie within thresDist of p.
                 var lastDist = seg1[10].d;
-                for (int j = 11; j < seg1.Count(); j++)
+                for (int j = 10; j < seg1.Count(); j++)
                 {
                     if (Math.Abs(seg1[j].d - lastDist) > 300||Dist(p.x,p.y,seg1[j].x,seg1[j].y)>thresDist)
                     {
@@ -173,7 +173,7 @@ namespace ClumsyDance.ClumsyDance.Detectors
             }
 
             double best = double.MaxValue;
-            int bestId = 0;
+            int bestId = -1;
 
             var bAng = Math.Cos(approxTh / 180 * Math.PI);
             var bAng2 = Math.Sin(approxTh / 180 * Math.PI);
@@ -183,8 +183,7 @@ namespace ClumsyDance.ClumsyDance.Detectors
                 
                 var leng = Math.Sqrt(corner.x * corner.x + corner.y * corner.y);
                 // Skipped unless an arm has a dot product of at least 0.5 with the approxTh
-                // direction; if every corner is skipped, bestId stays 0 and the first corner is
-                // used.
+                // direction; if every corner is skipped, there is no corner to give.
                 if (Math.Max(corner.dx1 * bAng + corner.dy1 * bAng2,corner.dx2*bAng+corner.dy2*bAng2) < 0.5)
                     continue;
                 if (leng < best)
@@ -194,6 +193,7 @@ namespace ClumsyDance.ClumsyDance.Detectors
                 }
             }
             Console.WriteLine($"{bestId}");
+            if (bestId < 0) return null;
 
             var sel = corners[bestId];
             // When arm 1 is more parallel to (dirX, dirY), the segment is built on arm 2.
