@@ -78,6 +78,19 @@ namespace ClumsyDance.Tests
         }
 
         [Fact]
+        public void FollowWithFinalTurnStopsAtTheLastSlotAndStartsAfreshWhenCalledAgain()
+        {
+            Rig.Start();
+            var follow = new SlotFollowing { FinalTurnCompensate = true, StopDistance = 200 };
+            // within StopDistance of a slot straight ahead: the final turn has nothing left to turn
+            FollowJobs.Follow(Approach(0, 600, 510, 420, 330, 240, 150), follow);
+            Assert.True(follow.Finished);
+            // a second follow on the same instance drives again from rest
+            Assert.Equal((0.0, 30.0), FollowJobs.Follow(Approach(0, 1000), follow).Single());
+            Assert.False(follow.Finished);
+        }
+
+        [Fact]
         public void TopHatFollowingIsRefused()
         {
             Rig.Start();

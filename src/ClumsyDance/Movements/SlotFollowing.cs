@@ -25,8 +25,8 @@ using static ClumsyCore.Utilities.LessMath;
 namespace ClumsyDance.ClumsyDance.Movements
 {
     /// <summary>
-    /// ContinousFollow sets Finished, turning and lastSlot but this class never resets them, so a
-    /// second call on the same instance starts with them already true.
+    /// ContinousFollow sets Finished, turning and lastSlot, and clears them again when it starts,
+    /// so a second call on the same instance starts afresh.
     /// </summary>
     public class SlotFollowing
     {
@@ -243,6 +243,7 @@ namespace ClumsyDance.ClumsyDance.Movements
 
             enterSpeed = 0;
             enterRot = 0;
+            Finished = turning = lastSlot = false;
 
             // Local switch between the scored search (true) and following the previous pick
             // (false); the NoMemory field forces it back to true after each step.

@@ -95,7 +95,7 @@ namespace ClumsyDance.ClumsyDance.Movements
             LineDetector.AngleThreshold = angleThreshold;
 
             // i counts consecutive frames in which no slot was found and is reset on a detection.
-            // The loop only exits through shouldStop.
+            // The loop exits through shouldStop, or once failThreshold frames in a row find no slot.
             for (int i = 0; true ;)
             {
                 // Yielding first means the first MoveNext returns before any sensing. Each later
@@ -267,6 +267,7 @@ namespace ClumsyDance.ClumsyDance.Movements
                 {
                     i = 0;
                 }
+                if (i >= failThreshold) break;
 
             }
             yield break;
