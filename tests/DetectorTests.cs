@@ -6,6 +6,7 @@ using System.Linq;
 using System.Numerics;
 using System.Threading.Tasks;
 using ClumsyCore.DTools;
+using ClumsyCore.Sensors.Lidar;
 using ClumsyCore.Utilities;
 using ClumsyDance.ClumsyDance.Detectors;
 using ClumsyDance.ClumsyWalk.Detectors;
@@ -113,6 +114,9 @@ namespace ClumsyDance.Tests
         {
             Rig.Start();
             Assert.Equal("No lidar backlidar", Assert.Throws<Exception>(() => new LidarBlobDetector().SearchAllBlobs("backlidar")).Message);
+            // no frame delivered yet
+            ((Lidar2DStat)ClumsyCore.Configuration.conf.layout.FindByName<Lidar2D>("frontlidar").getStatus()).lastFrame = null;
+            Assert.Empty(new LidarBlobDetector().SearchAllBlobs("frontlidar"));
             Feed(Leg(1500, 350).Concat(Leg(1500, -350)));
             var pd = new LidarBlobPairDetector { LidarNames = "frontlidar", PotentialLegWidths = new[] { 900f } };
             // spacing outside width_error

@@ -67,6 +67,8 @@ namespace ClumsyDance.ClumsyWalk.Detectors
             if (lidar==null) throw new Exception(string.Format("No lidar {0}", lidarName));
             var lastStat = (Lidar2DStat)lidar.getStatus();
             var p2ls = lastStat.lastFrame;
+            // A lidar with no frame yet has no blobs, as ObtainPairs skips it.
+            if (p2ls == null) return new cBlob[0];
             List<cBlob> blbs = new List<cBlob>();
             Tuple<double, double, double> lpos =
                     Tuple.Create(lidar.x + 0.0, lidar.y + 0.0, lidar.th + 0.0);
