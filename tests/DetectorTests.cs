@@ -51,6 +51,11 @@ namespace ClumsyDance.Tests
             Near(0, 2500, l.Dst);
             l = Assert.Single(d.DetectAll("frontlidar", CoordinateSystem.LOCAL, null));
             Near(2000, -1000, l.Src);
+            // a world filter and a lidar-frame filter keep lidar y from -500 to 0
+            var filters = new List<DetectFilter> { new DetectFilter(CoordinateSystem.WORLD, v => v.X < 1500), new DetectFilter(CoordinateSystem.LOCAL, v => v.Y < 0) };
+            l = Assert.Single(d.DetectAll("frontlidar", CoordinateSystem.WORLD, filters));
+            Near(1490, 2500, l.Src);
+            Near(1010, 2500, l.Dst);
             Feed(new Vector3[0]);
             Assert.Empty(d.DetectAll("frontlidar", CoordinateSystem.WORLD, null));
         }

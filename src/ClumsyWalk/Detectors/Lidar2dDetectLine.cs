@@ -1,9 +1,9 @@
 /*
  * Finds straight segments in the latest frame of a named 2D lidar. DetectAll copies the frame's
  * points and writes this class's static tuning values into LineDetector's static settings. It then
- * runs the segment search with NumSeed and, if the world frame is requested, maps each endpoint
- * through the vehicle's last location composed with the lidar's mounting pose. DetectWithGuess
- * always throws NotSupportedException.
+ * drops the points a filter rejects, runs the segment search with NumSeed and, if the world frame
+ * is requested, maps each endpoint through the vehicle's last location composed with the lidar's
+ * mounting pose. DetectWithGuess always throws NotSupportedException.
  */
 using ClumsyCore.DTools;
 using ClumsyCore.Sensors.Camera;
@@ -47,6 +47,20 @@ namespace ClumsyDance.ClumsyWalk.Detectors
             LineDetector.DistanceBetween = DistBetween;
             LineDetector.AngleThreshold = angleThreshold;
             LineDetector.AngleInvalidCnt = angleInvalidCnt;
+            var lp = ClumsyCore.Interfaces.DetourInterface.lastLocation;
+            // Gives the lidar's world pose, through which each endpoint is mapped with heading
+            // 0.
+            var lidarPos = LessMath.Transform2D(Tuple.Create(lp.x, lp.y, lp.th), Tuple.Create(l.x + 0d, l.y + 0d, l.th + 0d));
+            // A point is kept only if every filter accepts it, and a null testFunction rejects it.
+            // As with the segments, a WORLD filter sees the point in the world frame and any other
+            // filter in the lidar's own frame.
+            if (filters != null)
+                newFrame = newFrame.Where(p => filters.All(f =>
+                {
+                    var w = LessMath.Transform2D(lidarPos, Tuple.Create(p.x + 0d, p.y + 0d, 0d));
+                    var v = f.coordinateSystem == CoordinateSystem.WORLD ? new System.Numerics.Vector2((float)w.Item1, (float)w.Item2) : new System.Numerics.Vector2(p.x, p.y);
+                    return f.testFunction?.Invoke(v) ?? false;
+                })).ToList();
             var lineSegment = LineDetector.DetectAllLineSegments(
                 newFrame.Select(p => new System.Numerics.Vector2(p.x, p.y)).ToList(),
             NumSeed);
@@ -55,10 +69,6 @@ namespace ClumsyDance.ClumsyWalk.Detectors
             // from the raw scan.
             if (outCoordinateSystem == CoordinateSystem.WORLD)
             {
-                var lp = ClumsyCore.Interfaces.DetourInterface.lastLocation;
-                // Gives the lidar's world pose, through which each endpoint is mapped with heading
-                // 0.
-                var lidarPos = LessMath.Transform2D(Tuple.Create(lp.x, lp.y, lp.th), Tuple.Create(l.x + 0d, l.y + 0d, l.th + 0d));
                 lineSegment = lineSegment.Select(ll =>
                 {
                     var wsrc = LessMath.Transform2D(lidarPos, Tuple.Create(ll.Src.X + 0d, ll.Src.Y + 0d, 0d));
