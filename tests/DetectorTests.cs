@@ -73,6 +73,8 @@ namespace ClumsyDance.Tests
             ls = LineDetector.DetectAllLineSegments(bend, 7);
             Assert.Equal(2, ls.Count);
             Assert.True(LessMath.AngleBetweenLines(ls[0], ls[1]) > 40);
+            // points exactly on one line never cross their fit
+            Assert.All(LineDetector.DetectAllLineSegments(Xy(Rig.Wall(2000, -1000, 2000, 1000)), 7), l => Assert.Equal(2000, l.Src.X, 1.0));
             // a run shorter than SeedNumThreshold points gives nothing
             Assert.Empty(LineDetector.DetectAllLineSegments(Xy(Jag(2000, 0, 2000, 80)), 7));
         }

@@ -196,9 +196,10 @@ namespace ClumsyDance.ClumsyWalk.Detectors
 
                         // Drops leading points up to the first one whose side of the fit differs
                         // from its successor's while it lies within 9 of the line, which is where
-                        // the points first cross the line. The trimmed chosenIds is kept, so later
-                        // growth continues from the trimmed start.
-                        for (firstFailure = 0; firstFailure < chosenIds.Count; firstFailure++)
+                        // the points first cross the line; with no such crossing none is dropped.
+                        // The trimmed chosenIds is kept, so later growth continues from the
+                        // trimmed start.
+                        for (firstFailure = 0; firstFailure + 1 < chosenIds.Count; firstFailure++)
                         {
                             // precondition
                             var preConPt = pts[chosenIds[firstFailure]];
@@ -211,6 +212,7 @@ namespace ClumsyDance.ClumsyWalk.Detectors
                                 break;
                         }
 
+                        if (firstFailure + 1 == chosenIds.Count) firstFailure = 0;
                         chosenIds = chosenIds.Skip(firstFailure).ToList();
                         candidate = new LineCandidate(chosenIds);
                     }
@@ -219,14 +221,14 @@ namespace ClumsyDance.ClumsyWalk.Detectors
                     #region visualize
                     // Any failed quality test ends growth, and bestCandidate stays the last run
                     // that passed. The failure notes are drawn only if some run had already
-                    // passed.
+                    // passed and this one has a fit to draw.
                     if (candidate.Fit == null 
                         || candidate.StandardDeviation > StandardDeviationThreshold
                         || candidate.ContinuousSameSideCnt > ContinuousSameSideThreshold
                         || candidate.MaxDistance > 15
                         || candidate.SidePortion < SidePortionThreshold)
                     {
-                        if (initialized)
+                        if (initialized && candidate.Fit != null)
                         {
                             var message = "";
                             if (candidate.StandardDeviation > StandardDeviationThreshold)
