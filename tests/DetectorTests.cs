@@ -77,6 +77,9 @@ namespace ClumsyDance.Tests
             Assert.All(LineDetector.DetectAllLineSegments(Xy(Rig.Wall(2000, -1000, 2000, 1000)), 7), l => Assert.Equal(2000, l.Src.X, 1.0));
             // a run shorter than SeedNumThreshold points gives nothing
             Assert.Empty(LineDetector.DetectAllLineSegments(Xy(Jag(2000, 0, 2000, 80)), 7));
+            // a run that ends on 16 points to one side of its fit counts them as its longest same-side run
+            LineCandidate.AllPoints = Enumerable.Range(0, 96).Select(i => new Vector2(i * 10, i < 80 ? (i % 2 == 0 ? -2 : 2) : 5)).ToList();
+            Assert.Equal(16, new LineCandidate(Enumerable.Range(0, 96).ToList()).ContinuousSameSideCnt);
         }
 
         [Fact]

@@ -79,6 +79,12 @@ namespace ClumsyDance.ClumsyWalk.Detectors
                         }
                     }
                 }
+                // The last run is closed the same way.
+                if (thisSide > maxSide)
+                {
+                    maxSide = thisSide;
+                    ContinuousSameSideIds = idss;
+                }
                 this.SidePortion = (float)cntSide / Ids.Count;
                 // Folded so the value is the share on the less common side, from 0 to 0.5: 3 of 10
                 // negative and 7 of 10 negative both give 0.3.
