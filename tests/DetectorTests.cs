@@ -18,11 +18,11 @@ namespace ClumsyDance.Tests
 {
     public class DetectorTests
     {
-        /// <summary>A wall as a lidar sees it: points alternately 1 mm to either side.</summary>
-        static IEnumerable<Vector3> Jag(float x1, float y1, float x2, float y2, float step = 10)
+        /// <summary>A wall as a lidar sees it: points alternately a mm to either side.</summary>
+        static IEnumerable<Vector3> Jag(float x1, float y1, float x2, float y2, float step = 10, float a = 1)
         {
             var n = Vector3.Normalize(new Vector3(y1 - y2, x2 - x1, 0));
-            return Rig.Wall(x1, y1, x2, y2, step).Select((p, i) => p + n * (i % 2 == 0 ? -1 : 1));
+            return Rig.Wall(x1, y1, x2, y2, step).Select((p, i) => p + n * (i % 2 == 0 ? -a : a));
         }
 
         /// <summary>The near side of a leg of radius 30 centred at (x, y).</summary>
@@ -185,6 +185,11 @@ namespace ClumsyDance.Tests
             var l = LidarDetectCorridor.GetCorridor("frontlidar", 1200);
             Near(-900, 0, l.Src);
             Near(4100, 0, l.Dst);
+            // rough walls give each side several fitted lines, some running backward: the midline keeps its length
+            Feed(Jag(200, 600, 3000, 600, 20, 8).Concat(Jag(200, -600, 3000, -600, 20, 8)));
+            l = LidarDetectCorridor.GetCorridor("frontlidar", 1200);
+            Assert.Equal(5000, l.Length(), 1.0);
+            Assert.True(Math.Abs(l.Src.Y) < 15 && Math.Abs(l.Dst.Y) < 15);
         }
 
         [Fact]

@@ -120,10 +120,14 @@ namespace ClumsyDance.ClumsyWalk.Detectors
             // RANSAC per side uses an inlier distance of 20, 1000 tries and 5 samples, and needs
             // more than 30 inliers. A line is kept only if its angle to the heading ray is under
             // 10, so walls crossing the path drop out.
+            // Each kept line is then turned to run along the heading ray, so that lines of one wall
+            // fitted in opposite directions average end to end.
             List<(Vector2, Vector2)> wLeft = LineDetector.GetLineRANSAC(lPtHigher, 20, 1000, 5, 30);
-            wLeft = wLeft.Where(ll => LessMath.AngleBetweenLines(ll.Item1.X, ll.Item1.Y, ll.Item2.X, ll.Item2.Y, corTo.X, corTo.Y, corFrom.X, corFrom.Y) < 10).ToList();
+            wLeft = wLeft.Where(ll => LessMath.AngleBetweenLines(ll.Item1.X, ll.Item1.Y, ll.Item2.X, ll.Item2.Y, corTo.X, corTo.Y, corFrom.X, corFrom.Y) < 10)
+                .Select(ll => Vector2.Dot(ll.Item2 - ll.Item1, corTo - corFrom) < 0 ? (ll.Item2, ll.Item1) : ll).ToList();
             List<(Vector2, Vector2)> wRight = LineDetector.GetLineRANSAC(lPtLower, 20, 1000, 5, 30);
-            wRight = wRight.Where(ll => LessMath.AngleBetweenLines(ll.Item1.X, ll.Item1.Y, ll.Item2.X, ll.Item2.Y, corTo.X, corTo.Y, corFrom.X, corFrom.Y) < 10).ToList();
+            wRight = wRight.Where(ll => LessMath.AngleBetweenLines(ll.Item1.X, ll.Item1.Y, ll.Item2.X, ll.Item2.Y, corTo.X, corTo.Y, corFrom.X, corFrom.Y) < 10)
+                .Select(ll => Vector2.Dot(ll.Item2 - ll.Item1, corTo - corFrom) < 0 ? (ll.Item2, ll.Item1) : ll).ToList();
 
             // A left/right pair becomes a candidate if the two lines are within 5 of parallel and
             // all four endpoint-to-other-line distances lie within 50 of corridorWidth. Testing
