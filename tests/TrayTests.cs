@@ -77,6 +77,10 @@ namespace ClumsyDance.Tests
             var l = d.DetectWithGuess("frontlidar", new LineSegment(2500, 1000, 1000, 1000), CoordinateSystem.Global, CoordinateSystem.Global, null);
             Near(2480, 1500, l.Src);
             Near(2480, 500, l.Dst);
+            // a world filter sees the legs at world x 2500, a forklift filter at x 1500 ahead of the robot
+            var filters = new List<DetectFilter> { new DetectFilter(CoordinateSystem.WORLD, v => v.X > 2000), new DetectFilter(CoordinateSystem.FORKLIFT, v => v.X < 2000) };
+            l = d.DetectWithGuess("frontlidar", new LineSegment(2500, 1000, 1000, 1000), CoordinateSystem.Global, CoordinateSystem.Global, filters);
+            Near(2480, 1500, l.Src);
         }
 
         [Fact]

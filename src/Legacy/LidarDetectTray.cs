@@ -206,8 +206,8 @@ namespace ClumsyDance.Legacy
                             {
                                 // A point is discarded at the first filter whose testFunction
                                 // returns anything but true, a missing function included. LIDER
-                                // sees raw coordinates, WORLD sees ptLider and FORKLIFT sees
-                                // ptWorldRef. Filters with any other system are skipped.
+                                // sees raw coordinates, WORLD sees ptWorldRef and FORKLIFT sees
+                                // ptLider. Filters with any other system are skipped.
                                 if (flt.coordinateSystem == CoordinateSystem.LIDER)
                                 {
                                     if (flt.testFunction?.Invoke(new Vector2(pt.x, pt.y)) == true) continue;
@@ -216,13 +216,13 @@ namespace ClumsyDance.Legacy
                                 }
                                 else if (flt.coordinateSystem == CoordinateSystem.WORLD)
                                 {
-                                    if (flt.testFunction?.Invoke(new Vector2((float)ptLider.Item1, (float)ptLider.Item2)) == true) continue;
+                                    if (flt.testFunction?.Invoke(new Vector2((float)ptWorldRef.Item1, (float)ptWorldRef.Item2)) == true) continue;
                                     discarded[i] = true;
                                     break;
                                 }
                                 else if (flt.coordinateSystem == CoordinateSystem.FORKLIFT)
                                 {
-                                    if (flt.testFunction?.Invoke(new Vector2((float)ptWorldRef.Item1, (float)ptWorldRef.Item2)) == true) continue;
+                                    if (flt.testFunction?.Invoke(new Vector2((float)ptLider.Item1, (float)ptLider.Item2)) == true) continue;
                                     discarded[i] = true;
                                     break;
                                 }
@@ -258,7 +258,7 @@ namespace ClumsyDance.Legacy
                 // st stays 0 unless a later point is nearer to the approximate location.
                 double min = 99999;
                 int st = 0;
-                for (int i = 1; i < ls.Length; i++)
+                for (int i = 0; i < ls.Length; i++)
                 {
                     var dist = LessMath.dist(ls[i].x, ls[i].y, approxX, approxY);
                     if (dist < min) { st = i; min = dist; }
