@@ -81,6 +81,10 @@ namespace ClumsyDance.Tests
             var ssc = new Camera3DSSC { name = "camssc", usingTofCams = "camera3d,nocam", contour = Box(400, 300) };
             Assert.Equal("No camera nocam", Assert.Throws<Exception>(ssc.capture).Message);
             Assert.Equal("未开始捕获", ((Camera3DSSCStat)ssc.getStatus()).status);
+            // a touch region left with no lidar named
+            var lssc = new Lidar3DSSC { name = "lssc", contour = Box(400, 300) };
+            Assert.Equal("No lidar3d ", Assert.Throws<Exception>(lssc.capture).Message);
+            Assert.Equal("未开始捕获", ((Lidar3DSSCStat)lssc.getStatus()).status);
         }
 
         // n points in one 80 mm cell, zStep apart in height.

@@ -71,11 +71,14 @@ namespace ClumsyDance.Sensors
         public void capture()
         {
             // A region is registered at most once: only the initial status value lets it through,
-            // and the status changes right after adding.
+            // and the status changes right after adding. A name that finds no lidar throws here,
+            // before registering, rather than in the shared background thread.
             if (stat.status != "未开始捕获")
                 Console.WriteLine("Already detecting...");
             else
             {
+                foreach (var lidarN in usingLidars.Split(','))
+                    if (Configuration.conf.layout.FindByName<Lidar3D>(lidarN) == null) throw new Exception("No lidar3d " + lidarN);
                 stat.AddSCC(this);
                 stat.status = "正在检测";
             }
@@ -149,7 +152,8 @@ namespace ClumsyDance.Sensors
                     var points = new Dictionary<string, List<Vector3>>();
                     foreach (var lidarN in queryLidars)
                     {
-                        // A name with no matching lidar throws out of the loop.
+                        // capture lets in only names that find a lidar; one that has left the
+                        // layout since throws out of the loop.
                         var linfo = (Configuration.conf.layout.FindByName<Lidar3D>(lidarN) ?? throw new Exception("No lidar3d " + lidarN));
                         var stat = (Lidar3D.Lidar3DStat)linfo.getStatus();
                         var lframe = stat.lastCapture;
