@@ -2,8 +2,8 @@
  * Flags a touch when enough camera points within configured height bands fall inside this region's
  * contour. capture builds one check per named camera and registers a combined action with the
  * stat. The stat's static background thread runs every registered action about every 100 ms. Each
- * pass clears triggered before rerunning all camera checks against each camera's latest capture,
- * so triggered reflects only the most recent pass.
+ * pass reruns all camera checks against each camera's latest capture and then sets triggered, so
+ * triggered reflects only the most recent pass.
  */
 using ClumsyCore;
 using ClumsyCore.Layout;
@@ -91,6 +91,9 @@ public class Camera3DSSC : Region {
             return;
         }
         List<Action> als = new List<Action>();
+        // A pass gathers its result here and sets triggered once at its end, so a reader on
+        // another thread never sees a touched region as untouched while a pass runs.
+        bool touched = false;
         foreach (var ss in usingTofCams.Split(',')) {
             var cam = Configuration.conf.layout.FindByName<Camera3D>(ss);
             if (cam == null) throw new Exception("No camera "+ss);
@@ -130,7 +133,7 @@ public class Camera3DSSC : Region {
                     if (LessMath.IsPointInPolygon4(contour, new PointF(tp.Item1, tp.Item2))) {
                         ttt++;
                         if (ttt > thresDot) {
-                            stat.triggered = true;
+                            touched = true;
                             break;
                         }
                     }
@@ -139,10 +142,11 @@ public class Camera3DSSC : Region {
             });
         }
         stat.AddSSC(this, () => {
-            stat.triggered = false;
+            touched = false;
             stat.dots = 0;
             stat.triggeredVal = 0f;
             foreach (var al in als) al();
+            stat.triggered = touched;
         });
         stat.status = "正在检测";
     }

@@ -133,6 +133,15 @@ namespace ClumsyDance.ClumsyWalk.Movements
             enterRot = 0;
             while (true)
             {
+                // As in the first loop, five steps in a row with no tag end the movement.
+                if (lstat.currentID == -1)
+                {
+                    fail++;
+                    yield return true;
+                    if (fail >= 5) { Console.WriteLine($"Failed, no lesstag detected"); yield break; }
+                    continue;
+                }
+                fail = 0;
                 //Rotate in place to align Lesstag with cam
                 //Aim lesstag (x,y)
                 Tuple<float, float, float> posTag = LessMath.Transform2D(Tuple.Create(lesstag.x, lesstag.y, lesstag.th),//Tag relative to cam
