@@ -620,7 +620,6 @@ namespace ClumsyDance.ClumsyDance.Detectors {
                             var pairs = finder.ObtainPairs(
                                 new LidarBlobDetector { blobDist = BlobDist, BlobPtCount = BlobPtCount, padding = Padding, },
                                 allPt);
-                            var posPt = ClumsyCore.Interfaces.DetourInterface.lastLocation;
                             var posTup = Tuple.Create<double, double, double>(posT.Item1, posT.Item2, posT.Item3);
                             // Pairs are placed with posT, the vehicle and mount poses, before
                             // being compared with the guess.

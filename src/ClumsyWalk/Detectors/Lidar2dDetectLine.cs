@@ -55,12 +55,12 @@ namespace ClumsyDance.ClumsyWalk.Detectors
             // As with the segments, a WORLD filter sees the point in the world frame and any other
             // filter in the lidar's own frame.
             if (filters != null)
-                newFrame = newFrame.Where(p => filters.All(f =>
+                newFrame = newFrame.Where(p =>
                 {
                     var w = LessMath.Transform2D(lidarPos, Tuple.Create(p.x + 0d, p.y + 0d, 0d));
-                    var v = f.coordinateSystem == CoordinateSystem.WORLD ? new System.Numerics.Vector2((float)w.Item1, (float)w.Item2) : new System.Numerics.Vector2(p.x, p.y);
-                    return f.testFunction?.Invoke(v) ?? false;
-                })).ToList();
+                    var world = new System.Numerics.Vector2((float)w.Item1, (float)w.Item2);
+                    return filters.All(f => f.testFunction?.Invoke(f.coordinateSystem == CoordinateSystem.WORLD ? world : new System.Numerics.Vector2(p.x, p.y)) ?? false);
+                }).ToList();
             var lineSegment = LineDetector.DetectAllLineSegments(
                 newFrame.Select(p => new System.Numerics.Vector2(p.x, p.y)).ToList(),
             NumSeed);
