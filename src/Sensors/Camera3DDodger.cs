@@ -63,7 +63,7 @@ public class Camera3DDodger : Lidar2D {
     public override void InitReadLidar() {
         so = new DObject(name, 10 * 1024 * 1024);
         read = so.Reader(0, 10 * 1024 * 1024);
-        var foo = CameraOutput3D.deserialize(read());
+        CameraOutput3D.deserialize(read());
         read = so.Reader(0, CameraOutput3D.deserializePtr);
         DLog.Log(name + " generated deserializer");
     }
@@ -90,9 +90,6 @@ public class Camera3DDodger : Lidar2D {
         so.Wait();
         var o3d = CameraOutput3D.deserialize(read());
         var ps = o3d.points.Select(p=>new System.Numerics.Vector3(p.X,p.Y,p.Z)).ToArray();
-        var ds = o3d.points.Select(p => p.depth).ToArray();
-        var rs = o3d.points.Select(p => (int)p.r).ToArray();
-        var ints = o3d.points.Select(p => p.intensity).ToArray();
         var d = new Dictionary<int, minmax>();
         List<RawLidar> l = new List<RawLidar>();
         foreach (var p in ps) {
@@ -129,10 +126,9 @@ public class Camera3DDodger : Lidar2D {
                 
             }
         }
-        LidarOutput re = new LidarOutput() { 
+        return new LidarOutput() { 
             points  =l.ToArray(),
             tick = o3d.tick
         };
-        return re;
     }
 }

@@ -163,7 +163,7 @@ namespace ClumsyDance.Sensors
                         var lidarTup = Tuple.Create(linfo.x, linfo.y, linfo.th);
                         // Rotates and shifts each point's X and Y by the lidar's pose into layout
                         // coordinates; Z is kept as measured.
-                        points[lidarN] = lframe.rawXYZ.Select(p => { var pt = LessMath.Transform2D(lidarTup, Tuple.Create(p.X, p.Y, (float)0)); return new Vector3(pt.Item1, pt.Item2, p.Z); }).ToList();
+                        points[lidarN] = lframe.rawXYZ.Select(p => { var pt = LessMath.Transform2D(lidarTup, Tuple.Create(p.X, p.Y, 0f)); return new Vector3(pt.Item1, pt.Item2, p.Z); }).ToList();
                     }
                     foreach (var ssc in sccDetectorsA)
                     {

@@ -82,14 +82,10 @@ namespace ClumsyDance.Sensors
                 System.Threading.Monitor.Wait(copy.notify);
             }
 
-            Lidar3DFrame obj = copy.lastCapture;
-            tick = obj.counter;
-
-            var output = obj;
+            Lidar3DFrame output = copy.lastCapture;
+            tick = output.counter;
 
             Planar3DLidarStat stat = (Planar3DLidarStat)this.stat;
-
-            HashSet<int> angleNotPresent = new HashSet<int>();
 
             List<RawLidar> points = new List<RawLidar>();
 

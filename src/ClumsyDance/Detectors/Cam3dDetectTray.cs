@@ -134,8 +134,7 @@ namespace ClumsyDance.ClumsyDance.Detectors {
             var xyzs = currentFrame.XYZs;
             // The camera's mount pose (x, y, th) goes in as sensorPosTup; ActualDetect combines it
             // with the vehicle pose itself.
-            var ret = ActualDetect(Tuple.Create((float)cam.x, (float)cam.y, (float)cam.th), xyzs, bgrs, filters, painter, guess);
-            return ret;
+            return ActualDetect(Tuple.Create(cam.x, cam.y, cam.th), xyzs, bgrs, filters, painter, guess);
         }
 
         [LicenseDetail(trialMinutes = 60)]
@@ -182,10 +181,9 @@ namespace ClumsyDance.ClumsyDance.Detectors {
             }
 
             //show in gray color
-            int step = VisPointStep;
             // Checks discarded before the height band, because the array is not yet compacted here
             // and i still indexes the original points.
-            for (int i = 0; i < xyzs.Length; i += step) {
+            for (int i = 0; i < xyzs.Length; i += VisPointStep) {
                 if (discarded[i]) continue;
                 var p = xyzs[i];
                 if (p.Z < zMin || p.Z > zMax) continue;
@@ -324,8 +322,7 @@ namespace ClumsyDance.ClumsyDance.Detectors {
                 for (int i = 0; i < blobs.Count; i++)
                     indexLsts.Add(new List<int> { i });
                 List<ValueTuple<System.Numerics.Vector2, List<int>>> potentialBlobs =
-                    new List<(System.Numerics.Vector2, List<int>)>();
-                potentialBlobs = indexLsts.Select(bc => blobAverage(bc)).ToList();
+                    indexLsts.Select(bc => blobAverage(bc)).ToList();
 
                 var isBlur = new bool[cp.Count];
 
@@ -706,12 +703,11 @@ namespace ClumsyDance.ClumsyDance.Detectors {
             if (left.Count == 0) return null;
             // The survivor closest to guess.Dst wins; guess must be non-null here.
             var min = left.OrderBy(ll => LessMath.Point2LineDist(guess.Dst, ll)).First();
-            var ret2 = min;
 
             var pos = ClumsyCore.Interfaces.DetourInterface.lastLocation;
-            DetectorHelper.SetLeftRight(new Vector2((float) pos.x, (float) pos.y), ref ret2);
+            DetectorHelper.SetLeftRight(new Vector2((float) pos.x, (float) pos.y), ref min);
             painter.Clear(1000);
-            return ret2;
+            return min;
         }
     }
 }

@@ -59,7 +59,6 @@ namespace ClumsyDance.ClumsyDance.Detectors
             // World pose of the lidar: the last robot location composed with the lidar's mounting
             // pose.
             var lidarGlobalPos = LessMath.Transform2D(Tuple.Create<double, double, double>(robotLoc.x, robotLoc.y, robotLoc.th), Tuple.Create<double, double, double>(lidar.x + 0, lidar.y + 0, lidar.th + 0));
-            var lidarLocalChk = LessMath.Transform2D(Tuple.Create<double, double, double>(0, 0, 0), Tuple.Create<double, double, double>(lidar.x + 0, lidar.y + 0, lidar.th + 0));
             // Both world points are expressed in the lidar frame, where the scan points are.
             var approxLocal = LessMath.SolveTransform2D(lidarGlobalPos, Tuple.Create<double, double, double>(approxX, approxY, 0));
             var dirLocal = LessMath.SolveTransform2D(lidarGlobalPos, Tuple.Create<double, double, double>(dirX, dirY, 0));

@@ -103,7 +103,6 @@ namespace ClumsyDance.ClumsyDance.Movements
             var upperPara1 = para2;
             var upperPara2 = -para1;
             var para3 = para1 * yy - para2 * xx;
-            var l2 = Math.Sqrt(upperPara1 * upperPara1 + upperPara2 * upperPara2);
             return (para1, para2, xx, yy, upperPara1, upperPara2, para3);
         }
 

@@ -116,7 +116,7 @@ namespace ClumsyDance.ClumsyDance.Movements
                 if ((al - _radarTime[dir]).TotalSeconds > 0.3)
                 {
                     _radar[dir] *= 1.01f;
-                    _radar[dir] = (float)Math.Min(99999.0f, _radar[dir]);
+                    _radar[dir] = Math.Min(99999.0f, _radar[dir]);
                 }
             }
 
@@ -333,8 +333,6 @@ namespace ClumsyDance.ClumsyDance.Movements
             {
                 var chassisWheel = Configuration.conf.layout.components.OfType<ClumsyCore.LayoutDefinition.Wheel>().ToList();
                 var ddetal = new Vector2[chassisWheel.Count()];
-                var incX = new float[2];
-                var incY = new float[2];
                 for (int i = 0; i < WheelDetal.Length; i++) ddetal[i] = new Vector2(WheelDetal[i].X / interpN, WheelDetal[i].Y / interpN);
                 var distance = new float[chassisWheel.Count()];
                 // ddetal and distance do not change inside this loop, so each pass appends the
@@ -382,7 +380,7 @@ namespace ClumsyDance.ClumsyDance.Movements
 
                 // Y is negated, and the rotation is scaled and converted to degrees before being
                 // composed onto the pose.
-                currentPos = LessMath.Transform2D(Tuple.Create(currentPos.Item1, currentPos.Item2, currentPos.Item3), Tuple.Create(modeXY.X * detalXLinearFac, -modeXY.Y * detalYLinearFac, (float)(modeRad * detalThFac * sign * 180 / Math.PI)));
+                currentPos = LessMath.Transform2D(currentPos, Tuple.Create(modeXY.X * detalXLinearFac, -modeXY.Y * detalYLinearFac, (float)(modeRad * detalThFac * sign * 180 / Math.PI)));
 
                 DLog.Log($"curX:{currentPos.Item1},curY:{currentPos.Item2},curTh:{currentPos.Item3}, curPos");
 

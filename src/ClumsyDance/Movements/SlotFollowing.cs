@@ -262,10 +262,9 @@ namespace ClumsyDance.ClumsyDance.Movements
 
             while (true)
             {
-                var painter0 = painter;
                 UpdateLastMove?.Invoke();
-                painter0.Clear();
-                painter0.Clear(1000);
+                painter.Clear();
+                painter.Clear(1000);
 
                 if (lastTimeAtRealFeature.AddSeconds(1) < DateTime.Now)
                 {
@@ -332,7 +331,7 @@ namespace ClumsyDance.ClumsyDance.Movements
                 var p2ls = p2l.OrderBy(p => p.th).ToArray();
 
                 foreach (LidarPoint2D lidarPoint2D1 in p2ls)
-                    painter0.Add(new Painter.Dot()
+                    painter.Add(new Painter.Dot()
                     {
                         color = System.Drawing.Color.White,
                         x = lidarPoint2D1.x,
@@ -402,7 +401,7 @@ namespace ClumsyDance.ClumsyDance.Movements
 
 
                 foreach (SBlob sBlob in blobs)
-                    painter0.Add(new Painter.Dot()
+                    painter.Add(new Painter.Dot()
                     {
                         color = System.Drawing.Color.Red,
                         size = 5f,
@@ -440,7 +439,7 @@ namespace ClumsyDance.ClumsyDance.Movements
 
                         if (!inRange(l, tw, this.TrayWidthRange))
                         {
-                            painter0.DrawLine(Color.FromArgb(100, Color.Gray), x1, y1, x2, y2, false, false, width: 1);
+                            painter.DrawLine(Color.FromArgb(100, Color.Gray), x1, y1, x2, y2, false, false, width: 1);
                             continue;
 
                         }
@@ -494,7 +493,7 @@ namespace ClumsyDance.ClumsyDance.Movements
                                 y2 = d
                             }, p2ls) == false)
                             {
-                                painter0.DrawLine(Color.DarkOliveGreen, a, b, c, d, false, false, width: 1);
+                                painter.DrawLine(Color.DarkOliveGreen, a, b, c, d, false, false, width: 1);
                                 return null;
                             }
                             return new
@@ -509,14 +508,13 @@ namespace ClumsyDance.ClumsyDance.Movements
                             };
                         }
                     ).ToArray();
-                var pickedPairs1 = pickedPairs;
                 // A deferred query over the array, so each use re-filters the same null-free
                 // results.
                 var filteredPairs =
-                    pickedPairs1.Where(p => p != null);
+                    pickedPairs.Where(p => p != null);
                 foreach (var pair in filteredPairs)
                 {
-                    painter0.Add(new Painter.Line()
+                    painter.Add(new Painter.Line()
                     {
                         color = System.Drawing.Color.Cyan,
                         xy = new float2[]
@@ -534,7 +532,7 @@ namespace ClumsyDance.ClumsyDance.Movements
                         }
                     });
 
-                    painter0.Add(new Painter.Line()
+                    painter.Add(new Painter.Line()
                     {
                         color = System.Drawing.Color.Pink,
                         xy = new float2[]
@@ -551,13 +549,13 @@ namespace ClumsyDance.ClumsyDance.Movements
                             }
                         }
                     });
-                    painter0.Add(new Painter.Dot()
+                    painter.Add(new Painter.Dot()
                     {
                         color = System.Drawing.Color.Pink,
                         x = (float)pair.d3,
                         y = (pair.pair.Item2.y + pair.pair.Item1.y) / 2
                     });
-                    painter0.Add(new Painter.Text()
+                    painter.Add(new Painter.Text()
                     {
                         color = System.Drawing.Color.Pink,
                         text = $"{pair.distance:0.0}, {pair.pairWidth:0.0}",
@@ -748,7 +746,7 @@ namespace ClumsyDance.ClumsyDance.Movements
                 else wx = Math.Min(wx, restDistance);
 
 
-                painter0.Add(new Painter.Line()
+                painter.Add(new Painter.Line()
                 {
                     color = System.Drawing.Color.Orange,
                     xy = new float2[]
@@ -765,8 +763,8 @@ namespace ClumsyDance.ClumsyDance.Movements
                                 }
                             }
                 });
-                painter0.DrawLine(Color.Red, (float)pcx, (float)pcy, (float)px, (float)py, false, true);
-                painter0.DrawLine(Color.Yellow, 0, 0, (float)lzx, (float)lzy);
+                painter.DrawLine(Color.Red, (float)pcx, (float)pcy, (float)px, (float)py, false, true);
+                painter.DrawLine(Color.Yellow, 0, 0, (float)lzx, (float)lzy);
 
 
                 // Bearing of the aim point in degrees, wrapped to (-180, 180]; -30 gives 330 and

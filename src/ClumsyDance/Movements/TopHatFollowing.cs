@@ -106,7 +106,6 @@ namespace ClumsyDance.ClumsyDance.Movements
                 var lidarPoints = (lidar2d.getStatus() as Lidar2DStat).lastFrame.ToList();
                 var currentLocation = DetourInterface.lastLocation;
                 var lidarPos = Tuple.Create((double)lidar2d.x + 0, (double)lidar2d.y + 0, (double)lidar2d.th + 0);
-                var robotPosOnGlobal = LessMath.Transform2D(Tuple.Create(currentLocation.x, currentLocation.y, currentLocation.th), lidarPos);
 
                 // Only the lidar mounting pose is applied here, not the robot pose. Points
                 // therefore sit relative to the robot, with the origin at Vector2.Zero and forward

@@ -33,10 +33,7 @@ namespace ClumsyDance.ClumsyWalk.Detectors
             var cross = System.Numerics.Vector3.Cross(l, r);
             if (cross.Z > 0)//if l X r >0 ,then means currently left is on the right
             {
-                var tmp = rightToBe;
-                var tmp2 = leftToBe;
-                leftToBe = tmp;
-                rightToBe = tmp2;
+                (leftToBe, rightToBe) = (rightToBe, leftToBe);
             }
         }
 
@@ -51,10 +48,7 @@ namespace ClumsyDance.ClumsyWalk.Detectors
             var cross = System.Numerics.Vector3.Cross(l, r);
             if (cross.Z > 0)//else r x l >0 ,then means currently left is on the right
             {
-                var tmp = rightToBe;
-                var tmp2 = leftToBe;
-                leftToBe = tmp;
-                rightToBe = tmp2;
+                (leftToBe, rightToBe) = (rightToBe, leftToBe);
             }
         }
 

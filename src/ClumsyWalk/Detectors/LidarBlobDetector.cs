@@ -598,7 +598,7 @@ namespace ClumsyDance.ClumsyWalk.Detectors
                         };
                     }
                 );
-            var pairs2 = pairs.Where(p=>true).ToArray();
+            var pairs2 = pairs.ToArray();
             foreach(var p in pairs2)
             {
                 painter.DrawLine(System.Drawing.Color.Red, (float)p.x1, (float)p.y1, (float)p.x2, (float)p.y2, thickness:3);

@@ -38,7 +38,7 @@ namespace ClumsyDance.ClumsyWalk.Detectors
         /// <summary>
         /// The lowest LineCandidate.SidePortion that is accepted.
         /// </summary>
-        public static float SidePortionThreshold = (float)0.39;
+        public static float SidePortionThreshold = 0.39f;
         /// <summary>
         /// The highest LineCandidate.ContinuousSameSideCnt that is accepted.
         /// </summary>
@@ -271,7 +271,7 @@ namespace ClumsyDance.ClumsyWalk.Detectors
                         }
                         // At the last point no points follow, so 0/0 gives NaN; NaN fails the > 6
                         // test, so growth is not stopped here.
-                        float avgBias = (float)(totalBias / validCnt);
+                        float avgBias = totalBias / validCnt;
 
                         // This run passed every test, so it becomes the best result so far.
                         bestCandidate = candidate;
@@ -317,7 +317,6 @@ namespace ClumsyDance.ClumsyWalk.Detectors
             return lines;
         }
 
-        #region whole method
         /// <summary>
         /// numSeed is passed as seedLength, the minimum span of a run as a distance rather than a
         /// point count. Candidate drawing is off, but the painters are still cleared.
@@ -327,6 +326,5 @@ namespace ClumsyDance.ClumsyWalk.Detectors
             var lineCandidates = DetectAllCandidates(pts, numSeed, sorted, rtPos, false);
             return lineCandidates.Select(cc => cc.Fit).ToList();
         }
-        #endregion whole method
     }
 }
