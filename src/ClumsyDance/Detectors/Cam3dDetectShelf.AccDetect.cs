@@ -78,33 +78,33 @@ namespace ClumsyDance.ClumsyDance.Detectors
             {
                 for (var i = 0; i < xyzs.Length; i += step)
                 {
-                    var orimainXY = LessMath.Transform2D(posT, Tuple.Create(xyzs[i].X, xyzs[i].Y, 0f));
-                    painter.DrawDot(Color.FromArgb(127, colors[i].Item1, colors[i].Item2, colors[i].Item3), orimainXY.Item1, orimainXY.Item2, 1);
-                    painter.DrawDot3D(Color.FromArgb(127, colors[i].Item1, colors[i].Item2, colors[i].Item3), new Vector3(orimainXY.Item1, orimainXY.Item2, xyzs[i].Z), 1);
+                    var worldXY = LessMath.Transform2D(posT, Tuple.Create(xyzs[i].X, xyzs[i].Y, 0f));
+                    painter.DrawDot(Color.FromArgb(127, colors[i].Item1, colors[i].Item2, colors[i].Item3), worldXY.Item1, worldXY.Item2, 1);
+                    painter.DrawDot3D(Color.FromArgb(127, colors[i].Item1, colors[i].Item2, colors[i].Item3), new Vector3(worldXY.Item1, worldXY.Item2, xyzs[i].Z), 1);
                 }
             }
             drawPointCloud();
 
             // high x -> far away
-            var enu = xyzs.Select((pp, id) => (pp, id)).Where(pp => pp.pp.X > 100);
+            var ahead = xyzs.Select((pp, id) => (pp, id)).Where(pp => pp.pp.X > 100);
             // Each point's bearing is atan2(Y, X) in degrees, which with X above 100 lies strictly
             // between -90 and 90. id keeps its index into xyzs, depths and colors.
-            var xyza = enu.Select(pp => (pp.pp, Math.Atan2(pp.pp.Y, pp.pp.X) / Math.PI * 180, pp.id));
-            var enu2 = xyza.ToList();
+            var bearings = ahead.Select(pp => (pp.pp, Math.Atan2(pp.pp.Y, pp.pp.X) / Math.PI * 180, pp.id));
+            var bearingList = bearings.ToList();
 
-            var enu3 = new List<(Vector3, int)>();
+            var nearest = new List<(Vector3, int)>();
             // Bins run from -90 to 89. A bearing of 12.4 falls in bin 12 because the test is ii <=
             // angle < ii + 1. A bin with fewer than ten points keeps all of them.
             for (var i = -90; i < 90; i++)
             {
                 var ii = i;
-                var xyzai = enu2.Where(pp => ii <= pp.Item2 && pp.Item2 < ii + 1).Select(pp => (pp.pp, pp.id));
-                var enu3x = xyzai.OrderBy(pp => pp.pp.X).Take(10);
-                enu3.AddRange(enu3x);
+                var inBin = bearingList.Where(pp => ii <= pp.Item2 && pp.Item2 < ii + 1).Select(pp => (pp.pp, pp.id));
+                var binNearest = inBin.OrderBy(pp => pp.pp.X).Take(10);
+                nearest.AddRange(binNearest);
             }
             // Points pair when their Z differs by under 150. The last argument averages a list
             // into one point tagged with index 0.
-            var zCluster = new LessMath.Clustering<(Vector3, int)>(enu3, (vec1, vec2) =>
+            var zCluster = new LessMath.Clustering<(Vector3, int)>(nearest, (vec1, vec2) =>
             {
                 var dz = Math.Abs(vec1.Item1.Z - vec2.Item1.Z);
                 return dz < 150;
@@ -115,10 +115,10 @@ namespace ClumsyDance.ClumsyDance.Detectors
             // For example, if the largest cluster has 200 points, only clusters with more than 160
             // are kept. With no clusters, none is kept and no shelf is returned.
             var maxCount = clusters.Count == 0 ? 0 : clusters.Max(kvp => kvp.Value.Count);
-            var enu4 = clusters.Where(kvp => kvp.Value.Count > maxCount * 0.8).ToList();
+            var anchorClusters = clusters.Where(kvp => kvp.Value.Count > maxCount * 0.8).ToList();
 
             var detectedShelfs = new List<LineSegment>();
-            foreach (var anchorPair in enu4)
+            foreach (var anchorPair in anchorClusters)
             {
                 // Only members within 5 degrees of straight ahead seed the growth. A cluster with
                 // none, such as a shelf off to the side, gives no shelf.
@@ -171,30 +171,30 @@ namespace ClumsyDance.ClumsyDance.Detectors
 
                 // The Y order gives the lateral ends, and each end also supplies the X used for
                 // its corners.
-                var xLike = stripeLike.OrderBy(pp=>pp.Y).ToList();
-                var xLikeBottom = xLike.First().Y;
-                var xLikeTop = xLike.Last().Y;
+                var byY = stripeLike.OrderBy(pp=>pp.Y).ToList();
+                var lowY = byY.First().Y;
+                var highY = byY.Last().Y;
 
-                var yLike = stripeLike.OrderBy(pp => pp.Z).ToList();
-                var yLikeMax = yLike.Last().Z;
-                var yLikeMin = yLike.First().Z;
+                var byZ = stripeLike.OrderBy(pp => pp.Z).ToList();
+                var topZ = byZ.Last().Z;
+                var bottomZ = byZ.First().Z;
 
-                // fan and fax lie at the largest Z, and fay and fap at the smallest. Each corner
-                // passes through posT.
-                var fan = Transform2D(posT, new Vector3(xLike.First().X, xLikeBottom, yLikeMax));
-                var fax = Transform2D(posT, new Vector3(xLike.Last().X, xLikeTop, yLikeMax));
-                var fay = Transform2D(posT, new Vector3(xLike.Last().X, xLikeTop, yLikeMin));
+                // Each corner is named by its Z, the stripe's largest (top) or smallest (bottom),
+                // and by its lateral end, low or high Y. Each corner passes through posT.
+                var topLowY = Transform2D(posT, new Vector3(byY.First().X, lowY, topZ));
+                var topHighY = Transform2D(posT, new Vector3(byY.Last().X, highY, topZ));
+                var bottomHighY = Transform2D(posT, new Vector3(byY.Last().X, highY, bottomZ));
 
-                var fap = Transform2D(posT, new Vector3(xLike.First().X, xLikeBottom, yLikeMin));
+                var bottomLowY = Transform2D(posT, new Vector3(byY.First().X, lowY, bottomZ));
 
-                // Draws the closed outline fan, fax, fay, fap.
-                painter.DrawLine3D(Color.DeepPink, fan, fax, 1.0f);
-                painter.DrawLine3D(Color.DeepPink, fax, fay, 1.0f);
-                painter.DrawLine3D(Color.DeepPink, fay, fap, 1.0f);
-                painter.DrawLine3D(Color.DeepPink, fap, fan, 1.0f);
+                // Draws the closed outline topLowY, topHighY, bottomHighY, bottomLowY.
+                painter.DrawLine3D(Color.DeepPink, topLowY, topHighY, 1.0f);
+                painter.DrawLine3D(Color.DeepPink, topHighY, bottomHighY, 1.0f);
+                painter.DrawLine3D(Color.DeepPink, bottomHighY, bottomLowY, 1.0f);
+                painter.DrawLine3D(Color.DeepPink, bottomLowY, topLowY, 1.0f);
                 // Only the edge at the stripe's greatest Z is returned, already transformed by
                 // posT.
-                detectedShelfs.Add(new LineSegment(fan, fax));
+                detectedShelfs.Add(new LineSegment(topLowY, topHighY));
             }
             return detectedShelfs;
         }
