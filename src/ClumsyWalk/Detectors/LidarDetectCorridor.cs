@@ -45,23 +45,23 @@ namespace ClumsyDance.ClumsyWalk.Detectors
             var lidarSensor = LessMath.Transform2D(Tuple.Create(0d, 0d, 0d), Tuple.Create(lid.x + 0d, lid.y + 0d, lid.th + 0d));
 
             // corridor assumption
-            const double k = 5000;
+            const double rayLength = 5000;
             // A point 5000 ahead along the robot heading, in world coordinates; with stopNear, the
             // robot position, it forms the heading ray that the scan is split by.
-            var corridor = LessMath.Transform2D(Tuple.Create(loc.x, loc.y, loc.th), Tuple.Create(k, 0d, 0d));
+            var corridor = LessMath.Transform2D(Tuple.Create(loc.x, loc.y, loc.th), Tuple.Create(rayLength, 0d, 0d));
             var stopNear = LessMath.Transform2D(Tuple.Create(loc.x, loc.y, loc.th), Tuple.Create(0d, 0d, 0d));
-            float cor7x = (float)stopNear.Item1;
-            float corY = (float)stopNear.Item2;
-            float corX = (float)corridor.Item1;
-            float corZ = (float)corridor.Item2;
+            float fromX = (float)stopNear.Item1;
+            float fromY = (float)stopNear.Item2;
+            float toX = (float)corridor.Item1;
+            float toY = (float)corridor.Item2;
 
             var frame = (lid.getStatus() as Lidar2DStat).lastFrame;
             var pts = frame.ToList();
             // Both ends of the heading ray move from world into the lidar frame, because the scan
             // points are in that frame.
-            var searching = LessMath.SolveTransform2D(globalPos, Tuple.Create(cor7x + 0d, corY + 0d, 0d));
+            var searching = LessMath.SolveTransform2D(globalPos, Tuple.Create(fromX + 0d, fromY + 0d, 0d));
             var corFrom = new Vector2((float)searching.Item1, (float)searching.Item2);
-            searching = LessMath.SolveTransform2D(globalPos, Tuple.Create(corX + 0d, corZ + 0d, 0d));
+            searching = LessMath.SolveTransform2D(globalPos, Tuple.Create(toX + 0d, toY + 0d, 0d));
             var corTo = new Vector2((float)searching.Item1, (float)searching.Item2);
 
             List<Vector2> lPtHigher = new List<Vector2>();
@@ -91,8 +91,8 @@ namespace ClumsyDance.ClumsyWalk.Detectors
                     endArrow = true,
                     xy = new[]
                     {
-                        new float2 { x = cor7x, y = corY },
-                        new float2 { x = corX, y = corZ }
+                        new float2 { x = fromX, y = fromY },
+                        new float2 { x = toX, y = toY }
                     }
                 });
 
