@@ -52,7 +52,7 @@ namespace ClumsyDance.ClumsyDance.Detectors {
         public static Vector3[] ColorslList;
         public static bool enableRefine = true;
         /// <summary>
-        /// Gates the layout tests: try3LegDetect runs only for Large or Any3D, and tryg2LegDetect
+        /// Gates the layout tests: try3LegDetect runs only for Large or Any3D, and try2LegDetect
         /// runs only for TwoLeg3D or Any3D.
         /// </summary>
         public static TrayType trayType = TrayType.Any3D;
@@ -399,7 +399,7 @@ namespace ClumsyDance.ClumsyDance.Detectors {
                 List<LidarPoint2D> neatenOutput(List<LidarPoint2D> rawPts) {
                     rawPts = rawPts.OrderBy(pp => pp.th).ToList();
                     float currentStartingTh = rawPts[0].th;
-                    float currentTh = 99999;
+                    float binMinD = 99999;
                     float minTh = 0.1f;
 
                     List<LidarPoint2D> ret2 = new List<LidarPoint2D>();
@@ -411,17 +411,17 @@ namespace ClumsyDance.ClumsyDance.Detectors {
                         if (pp.th > currentStartingTh + minTh) {
                             var middleTh = (currentStartingTh + minTh * 0.5f) / 180 * Math.PI;
                             ret2.Add(new LidarPoint2D {
-                                d = currentTh,
+                                d = binMinD,
                                 th = currentStartingTh + minTh * 0.5f,
-                                x = (float) Math.Cos(middleTh) * currentTh,
-                                y = (float) Math.Sin(middleTh) * currentTh,
+                                x = (float) Math.Cos(middleTh) * binMinD,
+                                y = (float) Math.Sin(middleTh) * binMinD,
                             });
-                            currentTh = pp.d;
+                            binMinD = pp.d;
                             // Moves the start by whole bins: floor((10.32-10.00)/0.1)=3 advances
                             // it by 0.3, so empty bins are skipped without output.
                             currentStartingTh += minTh * (int) Math.Floor((pp.th - currentStartingTh) / minTh);
 
-                        } else currentTh = Math.Min(currentTh, pp.d);
+                        } else binMinD = Math.Min(binMinD, pp.d);
                     }
                     return ret2;
                 }
@@ -566,7 +566,7 @@ namespace ClumsyDance.ClumsyDance.Detectors {
                 }
 
                 //2 leg tables
-                void tryg2LegDetect() {
+                void try2LegDetect() {
                     // Runs only when exactly two blobs exist under this top.
                     if (!(trayType == TrayType.TwoLeg3D || trayType == TrayType.Any3D)) return;
                     if (potentialBlobs.Count != 2) return;
@@ -657,7 +657,7 @@ namespace ClumsyDance.ClumsyDance.Detectors {
                 }
 
                 try3LegDetect();
-                tryg2LegDetect();
+                try2LegDetect();
 
                 // When no layout matches, the candidate points stay untaken and remain available
                 // to later top edges.
