@@ -53,18 +53,17 @@ namespace ClumsyDance.ClumsyDance.Movements
 
 
 
-        (double upperPara1, double upperPara2, float upperX, float upperY,
-            double para1, double para2, double para3) CalcLine(IEnumerable<float2> tls)
+        (double dirX, double dirY, float meanX, float meanY,
+            double normalX, double normalY, double offset) CalcLine(IEnumerable<float2> tls)
         {
 
 
             // Total least-squares fit. A, B and C form the points' covariance matrix, sol1/2 is
-            // its larger eigenvalue, and (para1, para2) is its eigenvector, the line direction.
-            // Values are returned by position: upperPara1/2 carry the unit direction, upperX/Y the
-            // mean, and para1/para2/para3 a unit normal and offset, with para1*x + para2*y + para3
-            // = 0 through the mean. For example, points (0,0) and (2,0) give direction (1,0),
-            // normal (0,-1) and offset 0, which is the line y = 0. An empty input makes Average
-            // throw.
+            // its larger eigenvalue, and (dirX, dirY) is its eigenvector, the line direction.
+            // (normalX, normalY) is a unit normal and offset puts the mean on the line, with
+            // normalX*x + normalY*y + offset = 0. For example, points (0,0) and (2,0) give
+            // direction (1,0), normal (0,-1) and offset 0, which is the line y = 0. An empty input
+            // makes Average throw.
             var tls2 = tls as float2[] ?? tls.ToArray();
             var xx = tls2.Average(f => f.x);
             var yy = tls2.Average(f => f.y);
@@ -80,30 +79,30 @@ namespace ClumsyDance.ClumsyDance.Movements
             var sol2 = A + C - er;
 
             var sol = sol1;
-            double para1, para2;
+            double dirX, dirY;
             // Taking the row with the larger entry keeps the vector away from zero. When A > C and
             // B is 0, the first row would give (0, 0).
             if (Math.Abs(A - sol1 / 2) > Math.Abs(C - sol1 / 2))
             {
-                para2 = sol / 2 - A;
-                para1 = B;
+                dirY = sol / 2 - A;
+                dirX = B;
             }
             else
             {
-                para2 = B;
-                para1 = sol / 2 - C;
+                dirY = B;
+                dirX = sol / 2 - C;
             }
-            var rl = Math.Sqrt(para1 * para1 + para2 * para2);
+            var rl = Math.Sqrt(dirX * dirX + dirY * dirY);
             // Points that all coincide, as one leg point a side overlaid on the midline, give no
             // direction; the line then runs along the cart's axis through them.
-            if (rl == 0) { para1 = 1; rl = 1; }
-            para1 = para1 / rl;
-            para2 = para2 / rl;
+            if (rl == 0) { dirX = 1; rl = 1; }
+            dirX = dirX / rl;
+            dirY = dirY / rl;
 
-            var upperPara1 = para2;
-            var upperPara2 = -para1;
-            var para3 = para1 * yy - para2 * xx;
-            return (para1, para2, xx, yy, upperPara1, upperPara2, para3);
+            var normalX = dirY;
+            var normalY = -dirX;
+            var offset = dirX * yy - dirY * xx;
+            return (dirX, dirY, xx, yy, normalX, normalY, offset);
         }
 
         /// <summary>
@@ -205,8 +204,8 @@ namespace ClumsyDance.ClumsyDance.Movements
                         .Select(p => new float2() { x = p.Value.x - lowerX + (upperX + lowerX) / 2, y = p.Value.y - lowerY + (upperY + lowerY) / 2 }))
                     .ToArray();
                 var para = CalcLine(visiblePoints);
-                var paraX = para.upperPara1;
-                var paraY = para.upperPara2;
+                var paraX = para.dirX;
+                var paraY = para.dirY;
                 for (int j = 0; j < visiblePoints.Length; ++j)
                 {
                     var p = visiblePoints[j];
@@ -219,9 +218,9 @@ namespace ClumsyDance.ClumsyDance.Movements
                 // denom is 1 because CalcLine returns a unit normal. (px, py) is the foot of the
                 // perpendicular from the cart origin to the centre line, and (lx, ly) lies
                 // lookahead further along the line's direction.
-                var denom = para.para1 * para.para1 + para.para2 * para.para2;
-                var px = -para.para3 * para.para1 / denom;
-                var py = -para.para3 * para.para2 / denom;
+                var denom = para.normalX * para.normalX + para.normalY * para.normalY;
+                var px = -para.offset * para.normalX / denom;
+                var py = -para.offset * para.normalY / denom;
                 var lx = px + paraX * lookahead;
                 var ly = py + paraY * lookahead;
                 var l1 = Transform2D(Tuple.Create(locPos.x, locPos.y, locPos.th), Tuple.Create(px - paraX * 1000 + 0.0, py - paraY * 1000 + 0.0, 0.0));
