@@ -1,8 +1,8 @@
 /*
  * Docks the robot using the reflective markers in the front lidar's latest capture, in two phases
  * run by one iterator that issues one drive command per step. Phase one picks two marker points,
- * fits a line through the markers near them with lp, and steers toward a point offset from that
- * line until the perpendicular distance drops below stage2Dist. Phase two keeps markers near the
+ * fits a line through the markers near them with FitLine, and steers toward a point offset from
+ * that line until the perpendicular distance drops below stage2Dist. Phase two keeps markers near the
  * expected lateral offset, steers on the one with the smallest x and slows toward target. All
  * commands go through moveFunc, which carries the ramped speed in v across both phases.
  */
@@ -85,14 +85,15 @@ namespace ClumsyDance.ClumsyDance.Movements
                     //phase 1
                     var d = ls.OrderBy(sortFunc).Take(2).ToArray();
                     // These are the coefficients of the line A x + B y + C = 0 through the two
-                    // picked points. Both points lie on it, so lp always gets at least two points.
+                    // picked points. Both points lie on it, so FitLine always gets at least two
+                    // points.
                     float A = d[0].y - d[1].y, B = d[1].x - d[0].x, C = d[0].x * d[1].y - d[0].y * d[1].x;
-                    var points = lp(ls.Where(p => Math.Abs(p.x * A + p.y * B + C) / Math.Sqrt(A * A + B * B) < 300).ToArray());
+                    var line = FitLine(ls.Where(p => Math.Abs(p.x * A + p.y * B + C) / Math.Sqrt(A * A + B * B) < 300).ToArray());
                     var p1 = d.OrderByDescending(sortFunc2).First();
-                    // lp returns the fit line's normal; rotating it gives (A1, B1) along the line,
-                    // flipped so its y part has the same sign as dockSign.
-                    var A1 = points.Item2;
-                    var B1 = -points.Item1;
+                    // FitLine returns the fit line's normal; rotating it gives (A1, B1) along the
+                    // line, flipped so its y part has the same sign as dockSign.
+                    var A1 = line.Item2;
+                    var B1 = -line.Item1;
                     if (B1 * dockSign < 0) { B1 = -B1; A1 = -A1; }
                     var len = Math.Sqrt(A1 * A1 + B1 * B1);
                     A1 = (float)(A1 / len); B1 = (float)(B1 / len);
@@ -104,17 +105,17 @@ namespace ClumsyDance.ClumsyDance.Movements
                     var pertY = B1 * (op1.x * A1 + op1.y * B1) / len;
                     // pert is op1's component along the line direction (len is about 1 here). What
                     // remains is the foot of the perpendicular from the lidar to the marker line,
-                    // so d1 is that distance and append/appends is the unit vector toward the
+                    // so d1 is that distance and (toLineX, toLineY) is the unit vector toward the
                     // line.
-                    var append = op1.x - pertX;
-                    var appends = op1.y - pertY;
-                    var Len = Math.Sqrt(append * append + appends * appends);
-                    append /= Len; appends /= Len;
-                    var d1 = append * (op1.x - pertX) + appends * (op1.y - pertY);
+                    var toLineX = op1.x - pertX;
+                    var toLineY = op1.y - pertY;
+                    var toLineLen = Math.Sqrt(toLineX * toLineX + toLineY * toLineY);
+                    toLineX /= toLineLen; toLineY /= toLineLen;
+                    var d1 = toLineX * (op1.x - pertX) + toLineY * (op1.y - pertY);
                     // Scales the along-line offset by 1 + mirrorFactor and moves lookahead toward
                     // the line; with the defaults, that is 10% further along and 500 in.
-                    var x0 = pertX * (1 + mirrorFactor) + lookahead * append;
-                    var y0 = pertY * (1 + mirrorFactor) + lookahead * appends;
+                    var x0 = pertX * (1 + mirrorFactor) + lookahead * toLineX;
+                    var y0 = pertY * (1 + mirrorFactor) + lookahead * toLineY;
                     // A change in d1 of more than 250 from the last accepted reading is treated as
                     // a wrong marker pair; the robot stops without updating lastD or lastTs.
                     if (lastD != -1 && Math.Abs(lastD - d1) > 250)
@@ -202,7 +203,7 @@ namespace ClumsyDance.ClumsyDance.Movements
         /// returns it as Item1 x + Item2 y + Item3 = 0. An empty array makes k zero and every
         /// result NaN.
         /// </summary>
-        internal static Tuple<double, double, double> lp(float2[] c_list)
+        internal static Tuple<double, double, double> FitLine(float2[] c_list)
         {
 
             double m_x = 0;
@@ -264,13 +265,13 @@ namespace ClumsyDance.ClumsyDance.Movements
             // Item1 and Item2 form (l_1, -l_2), the normal to the direction (l_2, l_1), and C puts
             // the mean on the line; for the x-axis example, this gives (0, -1, m_y), that is, y =
             // m_y.
-            var B = l_1;
-            var A = -l_2;
+            var A = l_1;
+            var B = -l_2;
             // d = px * A + py * B + C
             // A px + B py + C = 0;
             var C = l_2 * m_y - l_1 * m_x;
 
-            return Tuple.Create(B, A, C);
+            return Tuple.Create(A, B, C);
         }
     }
 }
