@@ -134,12 +134,12 @@ namespace ClumsyDance.ClumsyDance.Detectors
             // sensor origin.
             DetectorHelper.SetLeftRight(Vector2.Zero, ref to, ref from);
 
-            var fp = LessMath.Transform2D(lidarGlobalPos, Tuple.Create<double, double, double>(to.X + 0, to.Y + 0, 0.0));
-            var tp = LessMath.Transform2D(lidarGlobalPos, Tuple.Create<double, double, double>(from.X + 0, from.Y + 0, 0.0));
-            painter.Add(new Painter.Line() { color = Color.GreenYellow, xy = new[] { new float2() { x = (float)fp.Item1, y = (float)fp.Item2 }, new float2() { x = (float)tp.Item1, y = (float)tp.Item2 } }, width = 2 });
+            var toWorld = LessMath.Transform2D(lidarGlobalPos, Tuple.Create<double, double, double>(to.X + 0, to.Y + 0, 0.0));
+            var fromWorld = LessMath.Transform2D(lidarGlobalPos, Tuple.Create<double, double, double>(from.X + 0, from.Y + 0, 0.0));
+            painter.Add(new Painter.Line() { color = Color.GreenYellow, xy = new[] { new float2() { x = (float)toWorld.Item1, y = (float)toWorld.Item2 }, new float2() { x = (float)fromWorld.Item1, y = (float)fromWorld.Item2 } }, width = 2 });
             painter.Clear(1000);
             // The returned segment starts at the world position of to and ends at that of from.
-            return new LineSegment(new Vector2((float)fp.Item1, (float)fp.Item2), new Vector2((float)tp.Item1, (float)tp.Item2));
+            return new LineSegment(new Vector2((float)toWorld.Item1, (float)toWorld.Item2), new Vector2((float)fromWorld.Item1, (float)fromWorld.Item2));
         }
 
     }
