@@ -103,9 +103,9 @@ namespace ClumsyDance.ClumsyWalk.Detectors
                     // entry is the nearest, so point i passes only if no neighbour is closer; a
                     // neighbour with an equal range still lets it pass. For example, scope 5 and i
                     // 12 examine indices 7 to 16.
-                    var Data = p2ls.Skip(i - PillarFindingScope).Take(PillarFindingScope*2).Where(p => LessMath.dist(p.x, p.y, p2ls[i].x, p2ls[i].y) < wndDist)
+                    var window = p2ls.Skip(i - PillarFindingScope).Take(PillarFindingScope*2).Where(p => LessMath.dist(p.x, p.y, p2ls[i].x, p2ls[i].y) < wndDist)
                         .OrderBy(p => p.d).ToArray();
-                    if (p2ls[i].d != Data[0].d)
+                    if (p2ls[i].d != window[0].d)
                     {
                         continue;
                     }
@@ -133,8 +133,8 @@ namespace ClumsyDance.ClumsyWalk.Detectors
             LidarPoint2D blobCenter = ls[pivot];
             blob.Add(blobCenter);
             // After the scans, st holds the last index accepted going forward and back the first
-            // index accepted going backward; dist is the backward cursor.
-            int end, st, dist, back;
+            // index accepted going backward; backCursor is the backward cursor.
+            int end, st, backCursor, back;
             end = pivot + 1;
             st = pivot;
             back = pivot;
@@ -169,23 +169,23 @@ namespace ClumsyDance.ClumsyWalk.Detectors
             // The centre is reset to the pivot so the backward scan chains from the pivot, not
             // from where the forward scan ended.
             blobCenter = ls[pivot];
-            dist = pivot - 1;
-            for (int tolerance = 0; dist >= 0 && tolerance < padding; dist--)
+            backCursor = pivot - 1;
+            for (int tolerance = 0; backCursor >= 0 && tolerance < padding; backCursor--)
             {
-                var d1 = LessMath.dist(ls[dist].x, ls[dist].y, blobCenter.x, blobCenter.y);
-                var dp = LessMath.dist(ls[dist].x, ls[dist].y, ls[pivot].x, ls[pivot].y);
+                var d1 = LessMath.dist(ls[backCursor].x, ls[backCursor].y, blobCenter.x, blobCenter.y);
+                var dp = LessMath.dist(ls[backCursor].x, ls[backCursor].y, ls[pivot].x, ls[pivot].y);
                 if (d1 < blobDist && dp < blobSz)
                 {
                     if (!fixCenter)
-                        blobCenter = ls[dist];
+                        blobCenter = ls[backCursor];
                     if (dp < blobSz)
                     {
-                        if (ls[dist].d < ls[pivot].d)
+                        if (ls[backCursor].d < ls[pivot].d)
                         {
                             return null;
                         }
-                        blob.Add(ls[dist]);
-                        back = dist;
+                        blob.Add(ls[backCursor]);
+                        back = backCursor;
                     }
                     tolerance = 0;
                 }
@@ -572,17 +572,17 @@ namespace ClumsyDance.ClumsyWalk.Detectors
                             p1x = p.Item2.x;
                             p1y = p.Item2.y;
                         }
-                        double m = p1y - p2y;
-                        double mpList = p1x - p2x;
-                        double d2 = mpList * mpList + m * m;
+                        double deltaY = p1y - p2y;
+                        double deltaX = p1x - p2x;
+                        double d2 = deltaX * deltaX + deltaY * deltaY;
                         double mX = p.Item1.x * 0.5 + p.Item2.x * 0.5;
                         double mY = p.Item1.y * 0.5 + p.Item2.y * 0.5;
-                        // dY and dX are the x and y components of the midpoint projected onto the
-                        // line through the origin along the pair direction; they are stored as
-                        // srcX and srcY. Example: ends (1000, 350) and (1000, -350) give width
-                        // 700, midpoint (1000, 0), th 90 and src (0, 0).
-                        double dY = mpList * (mX * mpList + mY * m) / d2;
-                        double dX = (mX * mpList + mY * m) * m / d2;
+                        // (projX, projY) is the midpoint projected onto the line through the origin
+                        // along the pair direction; it is stored as srcX and srcY. Example: ends
+                        // (1000, 350) and (1000, -350) give width 700, midpoint (1000, 0), th 90
+                        // and src (0, 0).
+                        double projX = deltaX * (mX * deltaX + mY * deltaY) / d2;
+                        double projY = (mX * deltaX + mY * deltaY) * deltaY / d2;
                         return new BlobPair()
                         {
                             x1 = p1x,
@@ -592,8 +592,8 @@ namespace ClumsyDance.ClumsyWalk.Detectors
                             width = Math.Sqrt(Math.Pow(p1x - p2x, 2) + Math.Pow(p1y - p2y, 2)),
                             dstX = (p.Item1.x + p.Item2.x) / 2,
                             dstY = (p.Item1.y + p.Item2.y) / 2,
-                            srcX = (float)dY,
-                            srcY = (float)dX,
+                            srcX = (float)projX,
+                            srcY = (float)projY,
                             th = (Math.Atan2(p1y - p2y, p1x - p2x) / Math.PI * 180)
                         };
                     }
