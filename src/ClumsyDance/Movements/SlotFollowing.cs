@@ -234,7 +234,7 @@ namespace ClumsyDance.ClumsyDance.Movements
             double lastDist = 999999;
             double lastTh = 0;
 
-            double origWz = 0;
+            double lastSpeed = 0;
             double wz = 0;
             double wx = 9999999;
 
@@ -307,11 +307,11 @@ namespace ClumsyDance.ClumsyDance.Movements
                 {
                     Lidar2DStat lidar2DStat = (Lidar2DStat)lidar.getStatus();
                     if (lidar2DStat.lastFrame == null) continue;
-                    LidarPoint2D[] lidarPoint2DS1 = lidar2DStat.lastFrame;
+                    LidarPoint2D[] scan = lidar2DStat.lastFrame;
 
-                    for (int i = 0; i < lidarPoint2DS1.Length; i++)
+                    for (int i = 0; i < scan.Length; i++)
                     {
-                        LidarPoint2D p = lidarPoint2DS1[i];
+                        LidarPoint2D p = scan[i];
                         // Points with d below 10 are treated as invalid returns.
                         if (p.d < 10) continue;
 
@@ -330,12 +330,12 @@ namespace ClumsyDance.ClumsyDance.Movements
                 // window below relies on.
                 var p2ls = p2l.OrderBy(p => p.th).ToArray();
 
-                foreach (LidarPoint2D lidarPoint2D1 in p2ls)
+                foreach (LidarPoint2D scanPoint in p2ls)
                     painter.Add(new Painter.Dot()
                     {
                         color = System.Drawing.Color.White,
-                        x = lidarPoint2D1.x,
-                        y = lidarPoint2D1.y
+                        x = scanPoint.x,
+                        y = scanPoint.y
                     });
 
                 var blobs = new List<SBlob>();
@@ -566,48 +566,48 @@ namespace ClumsyDance.ClumsyDance.Movements
 
                 // dmin keeps the search past the slot just left; xTruncate drops pairs whose
                 // midpoint is nearly level with the robot.
-                var filteredPairsArr1 =
+                var filteredPairsArr =
                     filteredPairs.Where(p => p.distance > dmin && Math.Abs(p.x) > xTruncate).ToArray();
                 if (noMemory)
                 {
                     if (trayIndex == 0)
                     {
                         // prioritize pairs whose width is closer to the wanted tray width
-                        filteredPairsArr1 = filteredPairsArr1.Where(p => Math.Abs(p.y) < MaxFirstYDiff && Math.Abs(p.th - 90) < MaxFirstThetaDiff).ToArray();
+                        filteredPairsArr = filteredPairsArr.Where(p => Math.Abs(p.y) < MaxFirstYDiff && Math.Abs(p.th - 90) < MaxFirstThetaDiff).ToArray();
 
                         // Among pairs that share a pillar within 10 mm, a pair is discarded when
                         // another one at the same or greater distance has a width closer to
                         // TrayWidth.
-                        var discard = new bool[filteredPairsArr1.Length];
-                        for (int i = 0; i < filteredPairsArr1.Length; ++i)
+                        var discard = new bool[filteredPairsArr.Length];
+                        for (int i = 0; i < filteredPairsArr.Length; ++i)
                         {
-                            var lp = filteredPairsArr1[i].pair;
-                            for (int j = 0; j < filteredPairsArr1.Length; ++j)
+                            var lp = filteredPairsArr[i].pair;
+                            for (int j = 0; j < filteredPairsArr.Length; ++j)
                             {
                                 if (i == j) continue;
-                                if (dist(filteredPairsArr1[j].pair.Item1.x, filteredPairsArr1[j].pair.Item1.y, lp.Item1.x, lp.Item1.y) > 10 &&
-                                    dist(filteredPairsArr1[j].pair.Item2.x, filteredPairsArr1[j].pair.Item2.y, lp.Item2.x, lp.Item2.y) > 10) continue;
-                                if (filteredPairsArr1[i].distance > filteredPairsArr1[j].distance) continue;
+                                if (dist(filteredPairsArr[j].pair.Item1.x, filteredPairsArr[j].pair.Item1.y, lp.Item1.x, lp.Item1.y) > 10 &&
+                                    dist(filteredPairsArr[j].pair.Item2.x, filteredPairsArr[j].pair.Item2.y, lp.Item2.x, lp.Item2.y) > 10) continue;
+                                if (filteredPairsArr[i].distance > filteredPairsArr[j].distance) continue;
 
-                                if (Math.Abs(filteredPairsArr1[i].pairWidth - this.TrayWidth) > Math.Abs(filteredPairsArr1[j].pairWidth - this.TrayWidth))
+                                if (Math.Abs(filteredPairsArr[i].pairWidth - this.TrayWidth) > Math.Abs(filteredPairsArr[j].pairWidth - this.TrayWidth))
                                 {
                                     discard[i] = true;
                                     break;
                                 }
                             }
                         }
-                        filteredPairsArr1 = filteredPairsArr1.Where((p, i) => !discard[i]).ToArray();
+                        filteredPairsArr = filteredPairsArr.Where((p, i) => !discard[i]).ToArray();
 
 
                         // Lowest d3 first, so the nearest, most centred pair wins.
-                        filteredPairsArr1 = filteredPairsArr1.OrderBy(p => p.d3).ToArray();
+                        filteredPairsArr = filteredPairsArr.OrderBy(p => p.d3).ToArray();
 
                     }
                     else
                     {
                         // prioritize pairs with consistently lower th difference to the last tray
-                        filteredPairsArr1 =
-                            filteredPairsArr1.Where(p => Math.Abs(p.th - lastTh) < this.seqThDiffTolerance)
+                        filteredPairsArr =
+                            filteredPairsArr.Where(p => Math.Abs(p.th - lastTh) < this.seqThDiffTolerance)
                                 .OrderBy(p => p.d3 + Math.Abs(p.th - lastTh) * 10).ToArray();
                     }
 
@@ -615,27 +615,27 @@ namespace ClumsyDance.ClumsyDance.Movements
                 else
                 {
                     // prioritize the least change in CoT, not lowest distance
-                    filteredPairsArr1 =
-                        filteredPairsArr1.OrderBy(
+                    filteredPairsArr =
+                        filteredPairsArr.OrderBy(
                             p => ClumsyCore.Utilities.LessMath.dist(p.x, p.y, lastX, lastY))
                             .Where(p => ClumsyCore.Utilities.LessMath.dist(p.x, p.y, lastX, lastY) < Math.Max(100, lastChange + 100) && Math.Abs(p.th - lastTh) < this.seqThDiffTolerance)
                             .ToArray();
                     // lastChange only grows within a slot, widening the accepted radius; after a
                     // 30 mm jump the radius becomes 130 mm. It returns to 0 when the slot
                     // advances.
-                    if (filteredPairsArr1.Length > 0)
-                        lastChange = Math.Max(lastChange, LessMath.dist(filteredPairsArr1[0].x, filteredPairsArr1[0].y, lastX, lastY));
+                    if (filteredPairsArr.Length > 0)
+                        lastChange = Math.Max(lastChange, LessMath.dist(filteredPairsArr[0].x, filteredPairsArr[0].y, lastX, lastY));
                 }
 
 
 
 
-                var selectedPair = filteredPairsArr1.FirstOrDefault();
+                var selectedPair = filteredPairsArr.FirstOrDefault();
                 // No pair: repeat the last steering and speed, and treat a loss close to the
                 // target as a finish.
                 if (selectedPair == null)
                 {
-                    moveAction(wz, origWz);
+                    moveAction(wz, lastSpeed);
                     // The margin is 10% of StopDistance clamped to 25..100; StopDistance 50 gives
                     // 50 + 25 = 75.
                     if (lastTimeAtRealFeature.AddSeconds(1) < DateTime.Now && lastDist < StopDistance + Math.Min(Math.Max(25, StopDistance * 0.1), 100))
@@ -814,7 +814,7 @@ namespace ClumsyDance.ClumsyDance.Movements
                 speed *= LessMath.gaussmf(t0, MaxAngleThreshold, 0);
 
                 // Kept as the speed to repeat on steps where no pair is found.
-                origWz = speed;
+                lastSpeed = speed;
 
                 // Same rate limit for steering; from 0 toward 5 degrees with limit 1 it becomes 1.
                 enterRot = enterRot - Math.Sign(enterRot - t0) * Math.Min(MaxSteeringAcceleration, Math.Abs(enterRot - t0));
