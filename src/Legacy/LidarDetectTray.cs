@@ -510,20 +510,20 @@ namespace ClumsyDance.Legacy
             float b2 = fdx;
 
 
-            // (a1, b2) is normal to the leg line and has length bb. So ggg and hhh below form the
-            // face centre's projection onto that normal, pointing from the frame origin toward the
-            // centre's side.
-            double c222 = (pX * a1 + pY * b2) / Math.Sqrt(a1 * a1 + b2 * b2) / bb;
+            // (a1, b2) is normal to the leg line and has length bb. So offsetX and offsetY below
+            // form the face centre's projection onto that normal, pointing from the frame origin
+            // toward the centre's side.
+            double projScale = (pX * a1 + pY * b2) / Math.Sqrt(a1 * a1 + b2 * b2) / bb;
 
 
 
-            double ggg = a1 * c222;
-            double hhh = b2 * c222;
+            double offsetX = a1 * projScale;
+            double offsetY = b2 * projScale;
 
-            double pN = Math.Sqrt(ggg * ggg + hhh * hhh);
+            double pN = Math.Sqrt(offsetX * offsetX + offsetY * offsetY);
 
             double dirLen = Math.Sqrt(dirX * dirX + dirY * dirY);
-            double dotProd = ((ggg / pN) * dirX / dirLen + (hhh / pN) * dirY / dirLen) ;
+            double dotProd = ((offsetX / pN) * dirX / dirLen + (offsetY / pN) * dirY / dirLen) ;
 
 
             // Fails unless the unit normal points against the search direction with a cosine of at
@@ -531,8 +531,8 @@ namespace ClumsyDance.Legacy
             if (-dotProd < 0.8) return null;
 
             // At 10000 mm, the start point lies 10 m from the face centre toward the frame origin.
-            ggg = ggg / pN * 10000.0;
-            hhh = hhh / pN * 10000.0;
+            offsetX = offsetX / pN * 10000.0;
+            offsetY = offsetY / pN * 10000.0;
 
             foreach (var i in blob) painter.DrawDot(Color.DarkGray, i.x, i.y, 3);
             painter.DrawDot(Color.Red, pX, pY, 3);
@@ -546,12 +546,12 @@ namespace ClumsyDance.Legacy
                 painter.DrawLine(Color.Yellow, i.Item1, i.Item2, pX, pY, false, false, 1, false);
                 painter.DrawDot(Color.Yellow, i.Item1, i.Item2, 1);
             }
-            painter.DrawLine(Color.GreenYellow, (float)(pX - ggg), (float)(pY - hhh), pX, pY, false, false, 1, false);
-            painter.DrawDot(Color.Cyan, (float)(pX - ggg), (float)(pY - hhh), 1);
+            painter.DrawLine(Color.GreenYellow, (float)(pX - offsetX), (float)(pY - offsetY), pX, pY, false, false, 1, false);
+            painter.DrawDot(Color.Cyan, (float)(pX - offsetX), (float)(pY - offsetY), 1);
             painter.Clear(3000);
 
             // width is bb, the distance between the chosen legs.
-            return new Position { srcX = (float)(pX - ggg), srcY = (float)(pY - hhh), dstX = pX, dstY = pY, width = bb };
+            return new Position { srcX = (float)(pX - offsetX), srcY = (float)(pY - offsetY), dstX = pX, dstY = pY, width = bb };
             #endregion
         }
     }
