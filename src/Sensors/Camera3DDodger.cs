@@ -76,7 +76,7 @@ public class Camera3DDodger : Lidar2D {
         return x * 65535 + y;
     }
 
-    class minmax {
+    class gridCell {
         public List<System.Numerics.Vector3> list = new List<System.Numerics.Vector3>();
     }
     public double numGrid = 5;
@@ -90,7 +90,7 @@ public class Camera3DDodger : Lidar2D {
         so.Wait();
         var o3d = CameraOutput3D.deserialize(read());
         var ps = o3d.points.Select(p=>new System.Numerics.Vector3(p.X,p.Y,p.Z)).ToArray();
-        var d = new Dictionary<int, minmax>();
+        var d = new Dictionary<int, gridCell>();
         List<RawLidar> l = new List<RawLidar>();
         foreach (var p in ps) {
             // The int cast truncates toward zero, so with gridSz 80 both X = -50 and X = 50 land
@@ -100,7 +100,7 @@ public class Camera3DDodger : Lidar2D {
                 mm.list.Add(p);
             }
             else {
-                d[gid] = mm = new minmax();
+                d[gid] = mm = new gridCell();
                 mm.list.Add(p);
             }
         }

@@ -125,20 +125,20 @@ public class Camera3DSSC : Region {
                         s = 11; break;
                     }
                 }
-                int ttt = 0;
+                int inside = 0;
                 for (int i = 0; i < pc; ++i) {
                     int ix = (i * n + s) % pc;
                     var ip = points[ix];
                     var tp = LessMath.Transform2D(Tuple.Create(cam.x, cam.y, cam.th), Tuple.Create(ip.X, ip.Y, 0f));
                     if (LessMath.IsPointInPolygon4(contour, new PointF(tp.Item1, tp.Item2))) {
-                        ttt++;
-                        if (ttt > thresDot) {
+                        inside++;
+                        if (inside > thresDot) {
                             touched = true;
                             break;
                         }
                     }
                 }
-                stat.dots += ttt;
+                stat.dots += inside;
             });
         }
         stat.AddSSC(this, () => {

@@ -169,7 +169,7 @@ namespace ClumsyDance.Sensors
                     {
                         var usingLidars = ssc.usingLidars.Split(',');
                         var contour = ssc.getContour();
-                        var dotsInSSC = 0; var thresDot = false;
+                        var dotsInSSC = 0; var reached = false;
                         // The outline's bounding box gives a cheap prefilter before the exact
                         // polygon test.
                         var sscMinX = contour.Min(p => p.X);
@@ -191,16 +191,16 @@ namespace ClumsyDance.Sensors
                                     dotsInSSC += 1;
                                     if (dotsInSSC >= ssc.thresDot)
                                     {
-                                        thresDot = true;
+                                        reached = true;
                                         break;
                                     }
                                 }
                             }
-                            if (thresDot) break;
+                            if (reached) break;
                         }
                         // Written on every pass, so a region stays triggered only while the
                         // current frames keep enough points inside it.
-                        ssc.SetStatTriggered(thresDot);
+                        ssc.SetStatTriggered(reached);
                     }
                 }
             }))

@@ -36,7 +36,7 @@ namespace ClumsyDance.Sensors
         /// Status object of the source 3D lidar; set by InitReadLidar and dereferenced by
         /// ReadLidar.
         /// </summary>
-        private Lidar3DStat copy = null;
+        private Lidar3DStat sourceStat = null;
 
         public override void InitReadLidar()
         {
@@ -51,7 +51,7 @@ namespace ClumsyDance.Sensors
                 throw new Exception("plannar 3d lidar " + name + " depends on " + lidar3dName + " but it doesn't exist");
             }
 
-            copy = (l3d as Lidar3D).getStatus() as Lidar3D.Lidar3DStat;
+            sourceStat = (l3d as Lidar3D).getStatus() as Lidar3D.Lidar3DStat;
         }
 
         /// <summary>
@@ -75,14 +75,14 @@ namespace ClumsyDance.Sensors
         public override Lidar2D.LidarOutput ReadLidar()
         {
             long tick = 0;
-            lock (copy.notify)
+            lock (sourceStat.notify)
             {
                 // Monitor.Wait releases the lock and blocks until notify is pulsed, so a pulse
                 // sent before this call is missed and each scan waits for a later frame.
-                System.Threading.Monitor.Wait(copy.notify);
+                System.Threading.Monitor.Wait(sourceStat.notify);
             }
 
-            Lidar3DFrame output = copy.lastCapture;
+            Lidar3DFrame output = sourceStat.lastCapture;
             tick = output.counter;
 
             Planar3DLidarStat stat = (Planar3DLidarStat)this.stat;
