@@ -75,7 +75,7 @@ namespace ClumsyDance.ClumsyWalk
                     throw new Exception("No camera " + camName);
                 var cs = c.getStatus() as global::ClumsyDance.Sensors.Camera3D.Camera3DStat;
                 var lastFrame = cs.lastCapture;
-                var cs0 = lastFrame.colors;
+                var colors = lastFrame.colors;
                 var points = lastFrame.XYZs;
                 var lp = ClumsyCore.Interfaces.DetourInterface.lastLocation;
                 // The float tuple form is used here to match the float point coordinates of the
@@ -87,7 +87,7 @@ namespace ClumsyDance.ClumsyWalk
                 for (int i = 0; i < points.Length; i+=19)
                 {
                     var wp = LessMath.Transform2D(transform, Tuple.Create(points[i].X, points[i].Y, 0f));
-                    pp.DrawDot(Color.FromArgb(255, cs0[i].Item1, cs0[i].Item2, cs0[i].Item3), wp.Item1, wp.Item2,1f);
+                    pp.DrawDot(Color.FromArgb(255, colors[i].Item1, colors[i].Item2, colors[i].Item3), wp.Item1, wp.Item2,1f);
                 }
 
             }

@@ -108,12 +108,12 @@ namespace ClumsyDance.ClumsyDance.Movements
                 }
             });
 
-            var al = DateTime.Now;
+            var now = DateTime.Now;
             for (int dir = 0; dir <= 180; dir++)
             {
                 // Slots not hit for over 0.3 s grow 1% per call (2000 becomes 2020), so vanished
                 // obstacles fade out, with a cap at 99999.
-                if ((al - _radarTime[dir]).TotalSeconds > 0.3)
+                if ((now - _radarTime[dir]).TotalSeconds > 0.3)
                 {
                     _radar[dir] *= 1.01f;
                     _radar[dir] = Math.Min(99999.0f, _radar[dir]);

@@ -116,8 +116,8 @@ namespace ClumsyDance.ClumsyDance.Movements
                     return new Vector2((float)worldPoint.Item1, (float)worldPoint.Item2);
                 }
 
-                var worldVetPts = lidarPoints.Select(LidarPointToWorldPoint).ToList();
-                var worldLineSegments = LineDetector.DetectAllLineSegments(worldVetPts, numSeed);
+                var worldPoints = lidarPoints.Select(LidarPointToWorldPoint).ToList();
+                var worldLineSegments = LineDetector.DetectAllLineSegments(worldPoints, numSeed);
                 
 
                 var worldPainter = UI.GetPainter("TopHatFollowing_World_painter", doInit: false, color: Tuple.Create(0.0, 0.0, 0.0));

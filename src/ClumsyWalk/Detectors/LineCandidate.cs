@@ -47,7 +47,7 @@ namespace ClumsyDance.ClumsyWalk.Detectors
                 this.MaxDistance = (float)Points.Max(pp => Point2LineDist(pp, Fit));
                 this.StandardDeviation = LineFittingStandardDeviation(Points, Fit);
                 int cntSide = 0, maxSide = 0, thisSide = 0, preSide = 0;
-                var idss = new List<int>();
+                var runIds = new List<int>();
                 for (int i = 0; i < Ids.Count; i++)
                 {
                     var p = AllPoints[Ids[i]];
@@ -64,10 +64,10 @@ namespace ClumsyDance.ClumsyWalk.Detectors
                         if (thisSide > maxSide)
                         {
                             maxSide = thisSide;
-                            ContinuousSameSideIds = idss;
+                            ContinuousSameSideIds = runIds;
                         }
                         thisSide = 1;
-                        idss = new List<int>() { Ids[i] };
+                        runIds = new List<int>() { Ids[i] };
                     }
                     else
                     {
@@ -75,7 +75,7 @@ namespace ClumsyDance.ClumsyWalk.Detectors
                         if (Math.Abs(bias) > 1)
                         {
                             thisSide++;
-                            idss.Add(Ids[i]);
+                            runIds.Add(Ids[i]);
                         }
                     }
                 }
@@ -83,7 +83,7 @@ namespace ClumsyDance.ClumsyWalk.Detectors
                 if (thisSide > maxSide)
                 {
                     maxSide = thisSide;
-                    ContinuousSameSideIds = idss;
+                    ContinuousSameSideIds = runIds;
                 }
                 this.SidePortion = (float)cntSide / Ids.Count;
                 // Folded so the value is the share on the less common side, from 0 to 0.5: 3 of 10
