@@ -78,19 +78,18 @@ namespace ClumsyDance.ClumsyDance.Movements
             var sol1 = A + C + er;
             var sol2 = A + C - er;
 
-            var sol = sol1;
             double dirX, dirY;
             // Taking the row with the larger entry keeps the vector away from zero. When A > C and
             // B is 0, the first row would give (0, 0).
             if (Math.Abs(A - sol1 / 2) > Math.Abs(C - sol1 / 2))
             {
-                dirY = sol / 2 - A;
+                dirY = sol1 / 2 - A;
                 dirX = B;
             }
             else
             {
                 dirY = B;
-                dirX = sol / 2 - C;
+                dirX = sol1 / 2 - C;
             }
             var rl = Math.Sqrt(dirX * dirX + dirY * dirY);
             // Points that all coincide, as one leg point a side overlaid on the midline, give no

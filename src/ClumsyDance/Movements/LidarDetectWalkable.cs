@@ -251,9 +251,9 @@ namespace ClumsyDance.ClumsyDance.Movements
                 // each capped at a third of its margin: leftMargin 1000 with cutLeft 600 gives
                 // -400, clamped to -333.3.
                 if (cutLeft < leftMargin)
-                    intrude = (float)Math.Max(cutLeft - leftMargin, -leftMargin / 3);
+                    intrude = Math.Max(cutLeft - leftMargin, -leftMargin / 3);
                 if (cutRight < rightMargin)
-                    intrude = (float)Math.Min(rightMargin - cutRight, rightMargin / 3);
+                    intrude = Math.Min(rightMargin - cutRight, rightMargin / 3);
             }
             Console.WriteLine($"cutLeft:{cutLeft}|intrude:{intrude}");
 
